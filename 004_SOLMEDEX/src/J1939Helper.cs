@@ -1,4 +1,7 @@
 using System;
+using System.Linq;
+using System.Text;
+using SOLMEDEX;
 
 /// <summary>
 /// Static Class to do the required bit shifting operations to get all the message fields into the 29bit J1939 id.
@@ -135,6 +138,67 @@ public static class J1939Helper
     {
         BAUD_250k,
         BAUD_500k,
-        BAUD_1M
+        BAUD_1M,
+        BAUD_125K
+    }
+
+    /// <summary>
+    /// Parameter groups as they sit in bits 8 to 23 of an identifier (PF and PS), so that
+    /// (CANID &gt;&gt; 8) as a ushort compares with these values shifted down by 8.
+    /// </summary>
+    public static class PF
+    {
+        public const uint sdp1 = 0xFF0100;
+        public const uint sdp2 = 0xFF0200;
+        public const uint sdp3 = 0xFF0300;
+        /// <summary>Software identification (PGN 65242): the software revision.</summary>
+        public const uint swRev = 0xFEDA00;
+        /// <summary>ECU identification (PGN 64965): the hardware ID.</summary>
+        public const uint hwID = 0xFDC500;
+        /// <summary>Component identification (PGN 65259): the software part number.</summary>
+        public const uint sw = 0xFEEB00;
+    }
+
+    /// <summary>
+    /// Payloads of the request PGN (0xEA00): the requested PGN, least significant byte first.
+    /// </summary>
+    public static readonly byte[] addressClaimPacket = { 0x00, 0xEE, 0x00 };
+    public static readonly byte[] requestHwIDPacket = { 0xC5, 0xFD, 0x00 };
+    public static readonly byte[] requestSwIdPacket = { 0xDA, 0xFE, 0x00 };
+    public static readonly byte[] requestSwPnPacket = { 0xEB, 0xFE, 0x00 };
+    public static readonly byte[] requestEEPROMDump = { 0xAC, 0xFF, 0x00 };
+
+    /// <summary>
+    /// The module part number is the identity number of the claimed NAME: its low 21 bits.
+    /// </summary>
+    public static uint getModulePnFromAddrClaim(J1939Msg msg)
+    {
+        return (uint)(msg.Payload[0] | (msg.Payload[1] << 8) | ((msg.Payload[2] & 0x1F) << 16));
+    }
+
+    /// <summary>
+    /// The hardware ID is two bytes, least significant first, shown as four hex digits.
+    /// </summary>
+    public static string getHwIdFromMsg(J1939Msg msg)
+    {
+        return ((ushort)(msg.Payload[0] | (msg.Payload[1] << 8))).ToString("X4");
+    }
+
+    public static string getSwRevFromMsg(J1939Msg msg)
+    {
+        return getTextFromMsg(msg);
+    }
+
+    public static string getSwPnFromMsg(J1939Msg msg)
+    {
+        return getTextFromMsg(msg);
+    }
+
+    /// <summary>
+    /// ASCII text that ends at the J1939 field delimiter '*' or at the 0xFF padding.
+    /// </summary>
+    private static string getTextFromMsg(J1939Msg msg)
+    {
+        return Encoding.ASCII.GetString(msg.Payload.TakeWhile(b => b != '*' && b != 0xFF).ToArray());
     }
 }

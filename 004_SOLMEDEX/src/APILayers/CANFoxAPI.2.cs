@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Runtime.InteropServices;
 using SOLMEDEX.Interfaces;
@@ -29,37 +30,8 @@ namespace SOLMEDEX.APILayers
             return canOpen(device_id, mode, transmit_queue_size, receive_queue_size, transmit_timeout, receive_timeout, out handle);
         }
                
-        [DllImport("ntcan.dll")]
-        private static extern CANFoxStatus canOpenExtendedExt(byte device_id, byte mode, byte mode_id, 
-                                               UInt32 transmit_queue_size, UInt32 receive_queue_size,
-                                       byte[] unique_name, byte[] manufacturer, byte[] device,
-                                       byte[] hw_version, byte[] sw_version, byte[] other,
-                                       out UInt16 handle);
-    /// <summary>
-    /// Despite the parameter names, the second argument is passed as the mode and the third as the
-    /// mode id. Strings are converted to fixed-size byte arrays before the call.
-    /// </summary>
-    public static CANFoxStatus openCANFox(byte device_id, byte filter_mode, byte mode_id, UInt32 transmit_queue_size,
-                                                UInt32 receive_queue_size, string name, string hardwareVersion, string softwareVersion, ref UInt16 handle) {
-            string Unknown = "NONAME";
-            byte[] Name = StringToFixedByteArray(name);
-            byte[] Manufacturer =  StringToFixedByteArray(Unknown);
-            byte[] Device = StringToFixedByteArray(Unknown);
-            byte[] HwVersion = StringToFixedByteArray(hardwareVersion);
-            byte[] SwVersion = StringToFixedByteArray(softwareVersion);
-            byte[] Other = StringToFixedByteArray(Unknown);
-
-            return canOpenExtendedExt(device_id, filter_mode, mode_id, transmit_queue_size,receive_queue_size, 
-                Name, Manufacturer, Device, HwVersion, SwVersion, Other, out handle);
-        
-        }
-
-        /* Close a opened CanFox device.
-        */
-        [DllImport("ntcan.dll")]
-        private static extern CANFoxStatus canClose(UInt16 handle);
-        public static CANFoxStatus closeCANFox(UInt16 handle) { return canClose(handle); }
-
+        // The device is opened and closed through SIECA132's openCANFox and closeCANFox
+        // (CANFoxAPI.cs), the same driver the CANFox adapter uses.
 
         [DllImport("ntcan.dll")]
         private static extern CANFoxStatus canWrite(UInt16 handle, byte[] msg, ref Int32 count, byte[] timestamp);
@@ -107,7 +79,7 @@ namespace SOLMEDEX.APILayers
             byte len = tempMsg[4];
             // Payload always gets all eight data bytes whatever the length. Callers must use
             // DataLength to know how many are valid.
-            List<byte> data = new List<byte>(tempMsg[5..13]);
+            ObservableCollection<byte> data = new ObservableCollection<byte>(tempMsg[5..13]);
             msg = new J1939Msg();
             msg.CANID = (uint)id;
             msg.DataLength = len;

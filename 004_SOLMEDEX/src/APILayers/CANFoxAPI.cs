@@ -48,7 +48,7 @@ namespace SOLMEDEX.APILayers
     /// Native entry points of SIECA132.dll. Every call returns a CANFoxStatus that callers must
     /// check.
     /// </summary>
-    public static class CANFoxAPI
+    public static partial class CANFoxAPI
     {
 
         //global CANFox function

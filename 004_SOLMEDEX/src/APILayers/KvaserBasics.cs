@@ -2,7 +2,7 @@ using Kvaser.CanLib;
 
 namespace SOLMEDEX.APILayers
 {
-    public static class KvaserBasics
+    public static partial class KvaserBasics
     {
         /// <summary>
         /// Several names share one value, e.g. EAGLE and MINIHYDRA are both 62, so a numeric value

@@ -46,9 +46,13 @@ namespace SOLMEDEX.AdapterManagers
 
             UInt16 Handle = 0;
             CANFoxStatus Stat;
+            // Without the driver DLL (a PC with no CANFox driver) the probe fails like a missing
+            // adapter does.
+            try { Stat = openCANFox((byte)CANFoxDevice.CAN_FOX_DEVICE_ID, (byte)CANFoxID.CANFOX_MODE__EXTENDED, (byte)T_FILTER_MODE.filterMode_standard, 1000, 1000, "MarlinProConfigTool", "R2", "E2", ref Handle); }
+            catch (DllNotFoundException) { Stat = CANFoxStatus.NTCAN_DRIVER_NOT_INSTALLED; }
             // The adapter is opened and closed only to test that it is present. Every successful
             // probe adds another CANFox, so repeated enumeration adds duplicates.
-            if (openCANFox((byte)CANFoxDevice.CAN_FOX_DEVICE_ID, (byte)CANFoxID.CANFOX_MODE__EXTENDED, (byte)T_FILTER_MODE.filterMode_standard, 1000, 1000, "MarlinProConfigTool", "R2", "E2", ref Handle) == 0)
+            if (Stat == 0)
             {
                 Devices.Add(new CANFox());
 

@@ -16,6 +16,7 @@ namespace SOLMEDEX.Adapters
     {
         private bool _onbus;
         public ushort Handle { get; set; }
+        public int SerialNumber { get; set; }
         public J1939Logger Logger { get; set; }
         private J1939Helper.BaudRate _baudRate;
         public J1939Helper.BaudRate BaudRate

@@ -221,6 +221,17 @@ namespace SOLMEDEX.Adapters
             // If Uninitialize fails, _onbus stays true.
             if (result == TPCANStatus.PCAN_ERROR_OK) { _onbus = false; }
         }
+
+        private static TPCANBaudrate GetPcanBaudFromSTDBaud(J1939Helper.BaudRate baud)
+        {
+            switch (baud)
+            {
+                case J1939Helper.BaudRate.BAUD_125K: return TPCANBaudrate.PCAN_BAUD_125K;
+                case J1939Helper.BaudRate.BAUD_500k: return TPCANBaudrate.PCAN_BAUD_500K;
+                case J1939Helper.BaudRate.BAUD_1M: return TPCANBaudrate.PCAN_BAUD_1M;
+                default: return TPCANBaudrate.PCAN_BAUD_250K;
+            }
+        }
         #endregion
         #region STU_JCETTA_ADAPTER_ERROR_HANDLER
         /// <summary>

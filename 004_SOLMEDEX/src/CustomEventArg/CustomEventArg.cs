@@ -10,19 +10,24 @@ namespace SOLMEDEX.CustomEventArg
     /// Event args that are created in the adapter managers when an error is found.  These are propigated up through the adapter managers and the comm channel and
     /// will be passed back to the program tool.  
     /// </summary>
-    public class AdapterErrorEventArgs : EventArgs, ProgToolErrorArgs 
+    public partial class AdapterErrorEventArgs : ProgToolErrorArgs 
     {
         public ICANAdapter Source { get; set; }
 
-        public AdapterError.Error Error { get; set; }
+        private AdapterError.Error _error;
 
-        public DateTime TimeStamp { get; set; }
-
-        ProgramingError.Error ProgToolErrorArgs.Error
+        /// <summary>
+        /// Hides the base Error. Setting it also sets the base Error to the mapped ProgramingError,
+        /// so code holding these args as ProgToolErrorArgs reads the mapped value.
+        /// </summary>
+        public new AdapterError.Error Error
         {
-            // The setter does nothing. This value is always derived from the adapter-level Error.
-            get { return AECHelper.GetProgramingErrorFromAEC(Error); }
-            set { }
+            get { return _error; }
+            set
+            {
+                _error = value;
+                base.Error = AECHelper.GetProgramingErrorFromAEC(value);
+            }
         }
     }
     /// <summary>

@@ -8,16 +8,12 @@ namespace SOLMEDEX.CustomEventArg
     /// Error event args for adapter-level faults. The time stamp is taken when the args are built,
     /// not when the error is raised.
     /// </summary>
-    public class AdapterErrorEventArgs : ProgToolErrorArgs
+    public partial class AdapterErrorEventArgs : ProgToolErrorArgs
     {
         public AdapterErrorEventArgs()
         {
             TimeStamp = DateTime.Now;
         }
-
-        public ICANAdapter Source { get; set; }
-        public AdapterError.Error Error { get; set; }
-        public DateTime TimeStamp { get; set; }
 
         /// <summary>
         ///     Retrieves a string containing the programming error that occured during programming. Includes the time of the error
@@ -61,7 +57,7 @@ namespace SOLMEDEX.CustomEventArg
     }
 
     /// <summary>
-    /// TimeStamp has a private setter, so it always holds the construction time.
+    /// TimeStamp is set to the construction time. Error is the base ProgramingError, unmapped.
     /// </summary>
     public class ProgErrorEventArgs : ProgToolErrorArgs
     {
@@ -71,8 +67,6 @@ namespace SOLMEDEX.CustomEventArg
         }
 
         public Devices.CANDevice Source { get; set; }
-        public ProgramingError.Error Error { get; set; }
-        public DateTime TimeStamp { get; private set; }
 
         /// <summary>
         ///     Retrieves a string containing the programming error that occured during programming. Includes the time of the error
@@ -95,10 +89,5 @@ namespace SOLMEDEX.CustomEventArg
     {
         public int ProgrammingProgress { get; set; }
         public int ProgramSize { get; set; }
-    }
-
-    public class RXEventArgs : EventArgs
-    {
-        public J1939Msg Msg { get; set; }
     }
 }

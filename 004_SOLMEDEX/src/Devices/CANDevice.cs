@@ -351,7 +351,7 @@ namespace SOLMEDEX.Devices
             bool deviceFound = false;
             bool success = false;
 
-            // The order is: stop broadcast, reprogramming request, a check for Prepared, then a
+            // The order is: stop broadcast, reprogramming request, a check for Proceed, then a
             // security response built from the seed in that DM15 reply.
             sendMsgNoResponse(adapter, ProgrammingHelper.StopBroadcast());
 
@@ -359,7 +359,7 @@ namespace SOLMEDEX.Devices
             // arrived.
             error = attemptSendMsgWithResponse(adapter, ProgrammingHelper.reprogrammingRequest(progFile.Path, SrcAddress, ushort.Parse(progFile.HwId, System.Globalization.NumberStyles.HexNumber)), PROG_ATTEMPTS, true);
            
-            if (!error && lastDM15Response.ModuleStatus != DM15Response.StatusType.StatusType_Prepared) //This handles HWID mismatches
+            if (!error && lastDM15Response.ModuleStatus != DM15Response.StatusType.StatusType_Proceed) //This handles HWID mismatches
             {
                 if (lastDM15Response.ErrorCode == DM15Response.ErrorCodeType.ErrorCode_InvalidID)
                 {
@@ -459,12 +459,12 @@ namespace SOLMEDEX.Devices
                         break;
                     // The setup request carries the block length and the address of the block's
                     // first record. It is retried up to 3 times, 10 ms apart, until the unit
-                    // reports Prepared.
+                    // reports Proceed.
                     for (int trycount = 0; trycount < 3; trycount++)
                     {
                         error = sendMsgWithResponse(adapter, ProgrammingHelper.reprogrammingSetupRequest(lastFragment, SrcAddress, srecBlock[0].address), false);
                 
-                        if (lastDM15Response.ModuleStatus == DM15Response.StatusType.StatusType_Prepared)
+                        if (lastDM15Response.ModuleStatus == DM15Response.StatusType.StatusType_Proceed)
                         {
                             break;
                         }
@@ -516,6 +516,8 @@ namespace SOLMEDEX.Devices
                                 {
                                     i = buffIdx + 1;
                                     twoBlocksInBuff = false;
+                                    // The block starts at the rest of the straddling record.
+                                    srec = new SRecordStructure(srec) { address = srec.address + (uint)i };
                                 }
                                 srecData1K[(int)k] = srec.data[i];
                                 k++;

@@ -2,7 +2,7 @@ using System;
 
 namespace SOLMEDEX.Interfaces
 {
-    public abstract class ProgToolErrorArgs : EventArgs
+    public abstract partial class ProgToolErrorArgs : EventArgs
     {
         public abstract override string ToString();
     }
