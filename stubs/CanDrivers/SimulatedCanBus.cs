@@ -23,6 +23,21 @@ namespace SimulatedCan
     {
         private static readonly List<BusNode> nodes = new List<BusNode>();
 
+        /// <summary>
+        /// A run puts simulated ECUs on the bus through the environment variable SIMULATED_ECUS:
+        /// entries "address:partNumber:hwId:swRev:swPartNumber" (address in hex) separated by ';',
+        /// e.g. "17:123456:031D:1.00:SW123456".
+        /// </summary>
+        static SimulatedCanBus()
+        {
+            string ecus = System.Environment.GetEnvironmentVariable("SIMULATED_ECUS") ?? "";
+            foreach (string entry in ecus.Split(';', System.StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] f = entry.Split(':');
+                new SimulatedEcu(System.Convert.ToByte(f[0], 16), uint.Parse(f[1]), f[2], f[3], f[4]);
+            }
+        }
+
         internal static void Join(BusNode node)
         {
             lock (nodes)
