@@ -1,5 +1,6 @@
 using FenleZa.Core.Models.XML;
 using FenleZa.Core.ViewModels;
+using Globals = FenleZa.Core.ViewModels.Globals;
 using System;
 using System.Collections.Generic;
 using System.IO;

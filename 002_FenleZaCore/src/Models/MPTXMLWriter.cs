@@ -1,5 +1,6 @@
 using FenleZa.Core.Models.XML;
 using FenleZa.Core.ViewModels;
+using Globals = FenleZa.Core.ViewModels.Globals;
 using System.IO;
 using System.Text;
 using System.Xml.Serialization;
