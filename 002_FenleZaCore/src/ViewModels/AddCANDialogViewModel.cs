@@ -30,6 +30,7 @@ namespace FenleZa.Core.ViewModels
                 DataBytes[i] = x.ToString("X2");
                 i++;
             }
+            SelectedLength = i;
             Comment = startingCANMessage.Comment;
             // Kept only so that Confirm returns the message with the same Count.
             savedCount = startingCANMessage.Count;

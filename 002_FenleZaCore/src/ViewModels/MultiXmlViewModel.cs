@@ -189,7 +189,7 @@ namespace FenleZa.Core.ViewModels
 			else ConsoleWriteLine("No File Loaded.", "Red");
 		}
 
-		private async Task<LocationBase> ReadEEPROMLocation(CANDeviceModel device, LocationBase loc)
+		internal static async Task<LocationBase> ReadEEPROMLocation(CANDeviceModel device, LocationBase loc)
 		{
 			// The same object is updated in place, so a failed multi-byte read can leave the
 			// original location partly unchanged.
@@ -309,7 +309,7 @@ namespace FenleZa.Core.ViewModels
             ConsoleWriteLine("Write Attributes Request was cancelled.", "Black");
         }
 
-        private async Task<bool> WriteEEPROMLocation(CANDeviceModel device, LocationBase loc) {
+        internal static async Task<bool> WriteEEPROMLocation(CANDeviceModel device, LocationBase loc) {
             var writesuccess = true;
 
             switch (loc.GetType().Name) {

@@ -191,9 +191,7 @@ namespace FenleZa.Core.ViewModels
         {
             try
             {
-                T manager = create();
-                typeof(T).GetEvent("ErrorFound").AddEventHandler(manager, new EventHandler<SOLMEDEX.CustomEventArg.AdapterErrorEventArgs>(ErrorHandler));
-                return manager;
+                return create();
             }
             catch (Exception e)
             {
@@ -210,6 +208,9 @@ namespace FenleZa.Core.ViewModels
             }
             try
             {
+                // Subscribed once, however often the adapters are looked for.
+                manager.ErrorFound -= ErrorHandler;
+                manager.ErrorFound += ErrorHandler;
                 manager.EnumerateChannels();
                 return manager.Devices.ToList();
             }
