@@ -9,7 +9,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using FenleZa.Core.ViewModels;
-using Serilog;
 
 namespace FenleZa.Wpf.Views
 {

@@ -6,16 +6,10 @@ using MvvmCross.Platforms.Wpf.Presenters.Attributes;
 using MvvmCross.ViewModels;
 using MvvmCross.Platforms.Wpf.Views;
 using Microsoft.Win32;
-using MvvmCross.Binding.Bindings.Target;
 using System.Diagnostics;
 using FenleZa.Core.ViewModels;
-using FenleZa.Core.XCP;
-using FenleZa.Core.Adapters;
-using FenleZa.Wpf.Presenters;
-using FenleZa.Wpf.Views.UserControls;
 using System.Drawing.Printing;
 using System.Xml.Serialization;
-using FenleZa.Core.Configs;
 using System.Runtime.InteropServices;
 using Ookii.Dialogs.Wpf;
 

@@ -7,12 +7,7 @@ using MvvmCross.Presenters.Attributes;
 using MvvmCross.ViewModels;
 using MvvmCross.Platforms.Wpf.Views;
 using Microsoft.Win32;
-using MvvmCross.Binding.Bindings.Target;
 using FenleZa.Core.ViewModels;
-using FenleZa.Core.XCP;
-using FenleZa.Core.Adapters;
-using FenleZa.Wpf.Presenters;
-using FenleZa.Core.Configs;
 
 namespace FenleZa.Wpf.Views
 {

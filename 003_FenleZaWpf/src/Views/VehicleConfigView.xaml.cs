@@ -121,6 +121,22 @@ namespace FenleZa.Wpf.Views
             }
         }
 
+        private void saveXml_bn_Click(object sender, RoutedEventArgs e)
+        {
+            Microsoft.Win32.SaveFileDialog saveFileDialog = new Microsoft.Win32.SaveFileDialog
+            {
+                RestoreDirectory = true,
+                Filter = "xml Files: | *.xml",
+                Title = "Save File As..."
+            };
+
+            VehicleConfigViewModel viewModel = (VehicleConfigViewModel)DataContext;
+            if (saveFileDialog.ShowDialog() == true)
+            {
+                viewModel.SaveXML(saveFileDialog.FileName);
+            }
+        }
+
         private void up_bn_Click(object sender, RoutedEventArgs e)
         {
             var vehicle = (VehicleConfigViewModel)DataContext;
