@@ -43,6 +43,19 @@ namespace FenleZa.Core.ViewModels
             AsyncDispatcher.ExecuteOnMainThreadAsync(() => ConsoleWriteLine(text, "Red"), true);
         }
 
+        /// <summary>
+        /// False, with the reason in the console, for a path outside the locked directory.
+        /// </summary>
+        protected bool FileAccessAllowed(string path)
+        {
+            if (Globals.ProgToolSettings.CheckLockedDirectory(path))
+            {
+                return true;
+            }
+            ConsoleWriteLine($"File access is locked to {Globals.ProgToolSettings.StoredAppSettings.LockedDirectory}", "Red");
+            return false;
+        }
+
         public void ConsoleWriteLine()
         {
             // Adds an empty black line as a spacer.

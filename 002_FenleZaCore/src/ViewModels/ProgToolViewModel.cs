@@ -297,9 +297,8 @@ namespace FenleZa.Core.ViewModels
         /// </summary>
         public void HandleFileSelected(string path)
         {
-            if (!ProgToolSettings.CheckLockedDirectory(path))
+            if (!FileAccessAllowed(path))
             {
-                ConsoleWriteLine($"File access is locked to {ProgToolSettings.StoredAppSettings.LockedDirectory}", "Red");
                 return;
             }
             try
@@ -350,9 +349,8 @@ namespace FenleZa.Core.ViewModels
             {
                 byte address = byte.Parse(ecu.sourceAddress, NumberStyles.HexNumber);
                 ConsoleWriteLine($"{ecu.controller} 0x{address:X2}: {ecu.filename}", "Blue");
-                if (!ProgToolSettings.CheckLockedDirectory(ecu.filename))
+                if (!FileAccessAllowed(ecu.filename))
                 {
-                    ConsoleWriteLine($"File access is locked to {ProgToolSettings.StoredAppSettings.LockedDirectory}", "Red");
                     continue;
                 }
                 var progFile = new ProgFile();

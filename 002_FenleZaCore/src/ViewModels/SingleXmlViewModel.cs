@@ -214,15 +214,5 @@ namespace FenleZa.Core.ViewModels
                 ConsoleWriteLine("Save Failure", "Red");
             }
         }
-
-        private bool FileAccessAllowed(string path)
-        {
-            if (Globals.ProgToolSettings.CheckLockedDirectory(path))
-            {
-                return true;
-            }
-            ConsoleWriteLine($"File access is locked to {Globals.ProgToolSettings.StoredAppSettings.LockedDirectory}", "Red");
-            return false;
-        }
     }
 }

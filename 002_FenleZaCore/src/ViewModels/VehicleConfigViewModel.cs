@@ -94,15 +94,5 @@ namespace FenleZa.Core.ViewModels
             else
                 ConsoleWriteLine("Save Failure", "Red");
         }
-
-        private bool FileAccessAllowed(string path)
-        {
-            if (Globals.ProgToolSettings.CheckLockedDirectory(path))
-            {
-                return true;
-            }
-            ConsoleWriteLine($"File access is locked to {Globals.ProgToolSettings.StoredAppSettings.LockedDirectory}", "Red");
-            return false;
-        }
     }
 }
