@@ -114,4 +114,17 @@ namespace ZalriLor.Models
       }
     }
   }
+
+  /// <summary>
+  /// What a logic line does; the number is what the file stores.
+  /// </summary>
+  public enum OperatorType : byte
+  {
+    Set = 0,
+    Not = 1,
+    And = 2,
+    Or = 3,
+    GreaterThan = 4,
+    LessThan = 5
+  }
 }

@@ -10,7 +10,8 @@ using System.Reflection;
 
 using ZalriLor;
 using ZalriLor.Models;
-using ZalriLor.Models.XML;
+using FenleZa.Core.Models;
+using FenleZa.Core.Models.XML;
 using ZalriLor.Controls;
 using System.Runtime.CompilerServices;
 using ZalriLor.Interfaces;
@@ -720,6 +721,7 @@ namespace ZalriLor.ViewModels
             //ask to discard user changes
 
             ecu myxml = null;
+            Microsoft.Win32.OpenFileDialog dialog = new Microsoft.Win32.OpenFileDialog() { Filter = "XML files (*.xml)|*.xml" };
 
             if (!AskToDiscardUserChanges())
             {
@@ -728,7 +730,8 @@ namespace ZalriLor.ViewModels
 
             if (!userAborted)
             {
-                myxml = MPTXMLReader.ReadOutputFile();
+                // A cancelled dialog gives a null path, which the reader turns into null.
+                myxml = MPTXMLReader.ReadOutputFile(dialog.ShowDialog() == true ? dialog.FileName : null);
                 if (myxml == null)
                 {
                     userAborted = true;
@@ -737,6 +740,7 @@ namespace ZalriLor.ViewModels
 
             if (!userAborted)
             {
+                myxml.fileName = dialog.FileName;
                 if (myxml.hwid == "031A") { myxml.hwid = "031D"; }
                 Global.ActiveIOController.OutputXML = myxml;
                 Global.ActiveIOController.LoadFromOutputXML();
@@ -788,8 +792,11 @@ namespace ZalriLor.ViewModels
             // The XML is refreshed from the current state before writing. The baseline is replaced
             // only when the write succeeds, so a cancelled save still prompts later.
             Global.ActiveIOController.UpdateOutputXML();
-            if (MPTXMLWriter.WriteFile(Global.ActiveIOController.OutputXML))
+            Microsoft.Win32.SaveFileDialog dialog = new Microsoft.Win32.SaveFileDialog() { Filter = "XML files (*.xml)|*.xml" };
+            string path = dialog.ShowDialog() == true ? dialog.FileName : null;
+            if (MPTXMLWriter.WriteFile(Global.ActiveIOController.OutputXML, path))
             {
+                Global.ActiveIOController.OutputXML.fileName = path;
                 Global.LastSavedIOController = new IOController(Global.ActiveIOController);
                 this.StatusText = "Save Complete";
                 this.WindowTitle = Global.ActiveIOController.OutputXML.fileName.Split(new char[] { '\\', '/' }).Last();

@@ -22,6 +22,11 @@ namespace FenleZa.Core.Models.XML
         [XmlElement("location")]
         public ObservableCollection<LocationBase> location { get; set; }
         /// <summary>
+        /// The path the ecu was last read from or written to; never written to XML.
+        /// </summary>
+        [XmlIgnore]
+        public string fileName { get; set; }
+        /// <summary>
         /// Deep copies locations into new objects but shares the column collection with the source.
         /// </summary>
         public ecu(ecu ECU)
