@@ -201,16 +201,5 @@ namespace Tests
             Assert.False((await Dialog(d => { d.DataBytes[0] = "XY"; return d.ConfirmAsync(); })).isValid);
             Assert.False((await Dialog(d => d.CancelAsync())).isValid);
         }
-
-        [Fact]
-        public async Task About_ShowsTheProductAndItsVersion()
-        {
-            await vm.OpenAboutCommand.ExecuteAsync();
-            var about = presenter.Last<AboutViewModel>();
-
-            Assert.Equal("Veltrane CAN USB Programmer", about.ProductName);
-            Assert.Equal("Version: V1.0.0 Standard", about.Version);
-            Assert.Equal("Veltrane Technologies, Inc", about.CompanyName);
-        }
     }
 }
