@@ -18,8 +18,6 @@ namespace MvvmCross.Navigation
 
         Task<bool> Navigate<TViewModel>() where TViewModel : IMvxViewModel;
 
-        Task<bool> Navigate<TViewModel, TParameter>(TParameter param) where TViewModel : IMvxViewModel<TParameter>;
-
         /// <summary>
         /// Navigates and waits until the view model is closed with a result, which is returned.
         /// </summary>

@@ -51,14 +51,6 @@ namespace MvvmCross.Navigation
             return Navigate(typeof(TViewModel));
         }
 
-        public async Task<bool> Navigate<TViewModel, TParameter>(TParameter param) where TViewModel : IMvxViewModel<TParameter>
-        {
-            var viewModel = (TViewModel)CreateViewModel(typeof(TViewModel));
-            viewModel.Prepare(param);
-            await viewModel.Initialize();
-            return await Show(viewModel);
-        }
-
         public async Task<TResult> Navigate<TViewModel, TParameter, TResult>(TParameter param) where TViewModel : IMvxViewModel<TParameter, TResult>
         {
             var viewModel = (TViewModel)CreateViewModel(typeof(TViewModel));
