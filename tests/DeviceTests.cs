@@ -52,16 +52,16 @@ namespace Tests
         }
 
         /// <summary>
-        /// An S19 file of contiguous S2 records from 0x010000 over several 1 KiB blocks. The 32nd
-        /// record (48 bytes) straddles the first block boundary.
+        /// An S19 file of contiguous S2 records from 0x010000, by default over several 1 KiB blocks.
+        /// The 32nd record (48 bytes) straddles the first block boundary.
         /// </summary>
-        internal static string WriteS19(string hwId, out Dictionary<uint, byte> image)
+        internal static string WriteS19(string hwId, out Dictionary<uint, byte> image, int records = 72)
         {
             var random = new Random(1);
             image = new Dictionary<uint, byte>();
             var lines = new List<string> { Record(0, 0, 2, System.Text.Encoding.ASCII.GetBytes("hello" + hwId)) };
             uint address = 0x010000;
-            for (int r = 0; r < 72; r++)
+            for (int r = 0; r < records; r++)
             {
                 byte[] data = new byte[r == 31 ? 48 : 32];
                 random.NextBytes(data);
@@ -127,12 +127,14 @@ namespace Tests
             Assert.Equal(ecu.Eeprom, dump.Take(ecu.Eeprom.Length));
         }
 
-        [Fact]
-        public void Program_WritesEveryByteAtItsAddress_WithProgress()
+        [Theory]
+        [InlineData(72)]
+        [InlineData(20)] // fits in one block
+        public void Program_WritesEveryByteAtItsAddress_WithProgress(int records)
         {
             var ecu = Ecu(0x17, 123456);
             Ecu(0x2A, 654321);
-            string path = WriteS19("031D", out var image);
+            string path = WriteS19("031D", out var image, records);
             try
             {
                 var progFile = new ProgFile();
@@ -140,13 +142,13 @@ namespace Tests
                 var device = new CANDevice { SrcAddress = 0x17, HwId = "031D" };
                 var progress = new List<int>();
                 var errors = new List<ProgramingError.Error>();
-                device.ProgressUpdated += (s, e) => { progress.Add(e.ProgrammingProgress); Assert.Equal(72, e.ProgramSize); };
+                device.ProgressUpdated += (s, e) => { progress.Add(e.ProgrammingProgress); Assert.Equal(records, e.ProgramSize); };
                 device.ErrorFound += (s, e) => errors.Add(e.Error);
 
                 Assert.True(device.Program(kvaser, progFile, false));
 
                 Assert.Empty(errors);
-                Assert.Contains(72, progress);
+                Assert.Contains(records, progress);
                 Assert.Equal(image.Count, ecu.Flash.Count);
                 Assert.All(image, b => Assert.Equal(b.Value, ecu.Flash[b.Key]));
             }

@@ -449,6 +449,8 @@ namespace SOLMEDEX.Devices
                                 break;
                         }
                         firstSend = false;
+                        // A file that fits in the first block makes this pass the final one.
+                        extraRecord = streamReader.EndOfStream;
                     }
 
                     // k counts the bytes buffered for the block about to be sent. Zero means
