@@ -10,11 +10,6 @@ namespace MvvmCross.Platforms.Wpf.Views
     /// </summary>
     public class MvxWpfView : UserControl
     {
-        public IMvxViewModel ViewModel
-        {
-            get { return DataContext as IMvxViewModel; }
-            set { DataContext = value; }
-        }
     }
 
     /// <summary>
@@ -22,11 +17,6 @@ namespace MvvmCross.Platforms.Wpf.Views
     /// </summary>
     public class MvxWindow : Window
     {
-        public IMvxViewModel ViewModel
-        {
-            get { return DataContext as IMvxViewModel; }
-            set { DataContext = value; }
-        }
     }
 
     /// <summary>
@@ -34,10 +24,5 @@ namespace MvvmCross.Platforms.Wpf.Views
     /// </summary>
     public class MvxWindow<TViewModel> : MvxWindow where TViewModel : class, IMvxViewModel
     {
-        public new TViewModel ViewModel
-        {
-            get { return DataContext as TViewModel; }
-            set { DataContext = value; }
-        }
     }
 }

@@ -44,15 +44,16 @@ namespace FenleZa.Core.ViewModels
         }
 
         /// <summary>
-        /// False, with the reason in the console, for a path outside the locked directory.
+        /// False, with the reason given to report (else the console), for a path outside the locked
+        /// directory.
         /// </summary>
-        protected bool FileAccessAllowed(string path)
+        protected bool FileAccessAllowed(string path, Action<string> report = null)
         {
             if (Globals.ProgToolSettings.CheckLockedDirectory(path))
             {
                 return true;
             }
-            ConsoleWriteLine($"File access is locked to {Globals.ProgToolSettings.StoredAppSettings.LockedDirectory}", "Red");
+            (report ?? (text => ConsoleWriteLine(text, "Red")))($"File access is locked to {Globals.ProgToolSettings.StoredAppSettings.LockedDirectory}");
             return false;
         }
 

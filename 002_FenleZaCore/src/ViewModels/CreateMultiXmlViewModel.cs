@@ -59,7 +59,7 @@ namespace FenleZa.Core.ViewModels
         /// </summary>
         public void EditFilePath(string path, int index)
         {
-            if (!FileAccessAllowed(path))
+            if (!FileAccessAllowed(path, Log.Add))
             {
                 return;
             }
@@ -104,7 +104,7 @@ namespace FenleZa.Core.ViewModels
 
         public void SaveFile(string path)
         {
-            if (!FileAccessAllowed(path))
+            if (!FileAccessAllowed(path, Log.Add))
             {
                 return;
             }
@@ -116,7 +116,7 @@ namespace FenleZa.Core.ViewModels
         /// </summary>
         public void ReadMultiXML(string path)
         {
-            if (!FileAccessAllowed(path))
+            if (!FileAccessAllowed(path, Log.Add))
             {
                 return;
             }
@@ -139,16 +139,6 @@ namespace FenleZa.Core.ViewModels
             }
             EcuList.Clear();
             rows.ForEach(EcuList.Add);
-        }
-
-        private bool FileAccessAllowed(string path)
-        {
-            if (Globals.ProgToolSettings.CheckLockedDirectory(path))
-            {
-                return true;
-            }
-            Log.Add($"File access is locked to {Globals.ProgToolSettings.StoredAppSettings.LockedDirectory}");
-            return false;
         }
     }
 }

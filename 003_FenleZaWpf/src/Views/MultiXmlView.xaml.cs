@@ -9,6 +9,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using FenleZa.Core.ViewModels;
+using Serilog;
 
 namespace FenleZa.Wpf.Views
 {

@@ -5,15 +5,11 @@ using System.Windows.Input;
 namespace MvvmCross.Commands
 {
     /// <summary>
-    /// A command that can also be run and queried without a parameter.
+    /// A command that can also be run without a parameter.
     /// </summary>
     public interface IMvxCommand : ICommand
     {
         void Execute();
-
-        bool CanExecute();
-
-        void RaiseCanExecuteChanged();
     }
 
     /// <summary>

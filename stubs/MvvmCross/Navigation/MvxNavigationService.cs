@@ -1,6 +1,5 @@
 // Stand-in for MvvmCross (not the real library), written for this project.
 using System;
-using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
@@ -13,10 +12,10 @@ using MvvmCross.Views;
 namespace MvvmCross.Navigation
 {
     /// <summary>
-    /// Navigation service. A view model is created through its public constructor, with the logger
-    /// factory and this service passed for parameters of those types. Then Prepare (or
-    /// Prepare(param)) and Initialize run, and the presenter is asked to show it. Without a
-    /// presenter the view model is still created, prepared and initialized.
+    /// Navigation service. A view model is created through its public constructor, which takes the
+    /// logger factory and this service. Then Prepare (or Prepare(param)) and Initialize run, and
+    /// the presenter is asked to show it. Without a presenter the view model is still created,
+    /// prepared and initialized.
     /// </summary>
     public class MvxNavigationService : IMvxNavigationService
     {
@@ -122,39 +121,10 @@ namespace MvvmCross.Navigation
 
         private IMvxViewModel CreateViewModel(Type viewModelType)
         {
-            if (viewModelType == null)
-            {
-                throw new ArgumentNullException(nameof(viewModelType));
-            }
-
-            if (!typeof(IMvxViewModel).IsAssignableFrom(viewModelType) || viewModelType.IsAbstract)
-            {
-                throw new ArgumentException(viewModelType.FullName + " is not a concrete IMvxViewModel.", nameof(viewModelType));
-            }
-
-            // The public constructor with the most parameters that can all be supplied is used.
-            ConstructorInfo constructor = null;
-            object[] arguments = null;
-            foreach (ConstructorInfo candidate in viewModelType.GetConstructors().OrderByDescending(c => c.GetParameters().Length))
-            {
-                arguments = TryGetArguments(candidate);
-                if (arguments != null)
-                {
-                    constructor = candidate;
-                    break;
-                }
-            }
-
-            if (constructor == null)
-            {
-                throw new InvalidOperationException("No public constructor of " + viewModelType.FullName
-                    + " can be called with only ILoggerFactory and IMvxNavigationService parameters.");
-            }
-
             IMvxViewModel viewModel;
             try
             {
-                viewModel = (IMvxViewModel)constructor.Invoke(arguments);
+                viewModel = (IMvxViewModel)Activator.CreateInstance(viewModelType, _loggerFactory, this);
             }
             catch (TargetInvocationException ex) when (ex.InnerException != null)
             {
@@ -168,34 +138,6 @@ namespace MvvmCross.Navigation
             }
 
             return viewModel;
-        }
-
-        private object[] TryGetArguments(ConstructorInfo constructor)
-        {
-            ParameterInfo[] parameters = constructor.GetParameters();
-            var arguments = new object[parameters.Length];
-            for (int i = 0; i < parameters.Length; i++)
-            {
-                Type type = parameters[i].ParameterType;
-                if (type == typeof(ILoggerFactory))
-                {
-                    arguments[i] = _loggerFactory;
-                }
-                else if (type == typeof(IMvxNavigationService))
-                {
-                    arguments[i] = this;
-                }
-                else if (parameters[i].HasDefaultValue)
-                {
-                    arguments[i] = parameters[i].DefaultValue;
-                }
-                else
-                {
-                    return null;
-                }
-            }
-
-            return arguments;
         }
 
         private static void CompleteWithoutResult(IMvxViewModel viewModel)

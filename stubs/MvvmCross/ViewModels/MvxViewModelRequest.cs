@@ -8,15 +8,6 @@ namespace MvvmCross.ViewModels
     /// </summary>
     public class MvxViewModelRequest
     {
-        public MvxViewModelRequest()
-        {
-        }
-
-        public MvxViewModelRequest(Type viewModelType)
-        {
-            ViewModelType = viewModelType;
-        }
-
         public Type ViewModelType { get; set; }
     }
 
