@@ -223,8 +223,9 @@ namespace SOLMEDEX.Adapters
         }
 
         /// <summary>
-        /// Runs on the worker thread. It exits when OnBus goes false, when its own Open fails, or
-        /// when cancellation is requested. MessageRecieved is raised on this thread.
+        /// Runs on the worker thread. It exits when its own Open fails or when cancellation is
+        /// requested (OnBus set false); a baud change, which closes and reopens only the transmit
+        /// handle, leaves it reading. MessageRecieved is raised on this thread.
         /// </summary>
         private void ReceiverLoop(object sender, DoWorkEventArgs e)
         {
@@ -239,7 +240,7 @@ namespace SOLMEDEX.Adapters
             long rxts;
             localHandle = Open();
 
-            while (OnBus == true && localHandle >= 0 && Receiver.CancellationPending == false)
+            while (localHandle >= 0 && Receiver.CancellationPending == false)
             {
                 // Waits at most 50 ms, which bounds how long a stop request takes to be noticed.
                 stat = Canlib.canReadWait(localHandle, out readId, msgData, out dlc, out flag, out rxts, 50);
