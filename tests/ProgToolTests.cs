@@ -62,7 +62,12 @@ namespace Tests
         {
             ProgToolSettings.SettingsPath = Path.Combine(directory, "settings.xml");
             ProgToolSettings.StoredAppSettings = null;
+            // Made outside xunit's synchronization context, whose workers run posted actions out
+            // of order: the view models' dispatcher then runs them inline, in order, as WPF's does.
+            SynchronizationContext context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
             navigation = new MvxNavigationService(null, presenter);
+            SynchronizationContext.SetSynchronizationContext(context);
             vm = Start();
             DeviceTests.OnBus(vm.SelectedAdapter.Adapter);
         }
