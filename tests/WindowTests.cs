@@ -46,6 +46,10 @@ namespace Tests
             ecu.Eeprom[0x123] = 0x5A;
             await eeprom.ReadEEPROMCommand.ExecuteAsync();
             Assert.Equal("0x5A", eeprom.ReadByteText);
+            eeprom.EEPROMAddress = "XY";
+            await eeprom.WriteEEPROMCommand.ExecuteAsync();
+            await eeprom.ReadEEPROMCommand.ExecuteAsync();
+            Assert.True(eeprom.InactiveCAN);
 
             vm.SelectedDevice = new CANDeviceModel { SrcAddress = 0x42, HwId = "031D" };
             await eeprom.WriteEEPROMCommand.ExecuteAsync();
@@ -109,6 +113,14 @@ namespace Tests
             rear.Eeprom[0x10] = 0x22;
             await multi.EEPROMReadCommand.ExecuteAsync();
             Assert.Equal(new object[] { (byte)0x11, (byte)0x22 }, multi.LoadedECUs.Select(e => e.location[0].GetValue()));
+
+            // A write-only location and a failed read keep their place in the layout; a bad file loads nothing.
+            multi.LoadedECUs[0].location[1].access = "WriteOnly";
+            multi.LoadedECUs[1].location[0].startAddress = 0x400;
+            await multi.EEPROMReadCommand.ExecuteAsync();
+            File.WriteAllText(Path.Combine(directory, "bad.xml"), "not xml");
+            multi.ReadXML(Path.Combine(directory, "bad.xml"));
+            Assert.All(multi.LoadedECUs, e => Assert.Equal(new[] { "mode", "serial", "speed", "hours" }, e.location.Select(l => l.label)));
         }
 
         [Fact]
@@ -123,6 +135,9 @@ namespace Tests
             Func<string[]> rows = () => create.EcuList.Select(r => $"{r.moduleNum} {r.hwid} {r.sourceAddress} {r.XmlLoaded}").OrderBy(t => t).ToArray();
             Assert.Equal(new[] { "123456 031D 17 Not Loaded", "654321 0412 2A Not Loaded" }, rows());
             Assert.False(create.VerifyEcuList());
+            string path = Path.Combine(directory, "truck.xml");
+            create.SaveFile(path);
+            Assert.Equal("Save Failure", create.Log.Last());
 
             foreach (var row in create.EcuList.ToList())
             {
@@ -131,7 +146,6 @@ namespace Tests
                 create.EditFilePath(file, create.EcuList.IndexOf(row));
             }
             Assert.True(create.VerifyEcuList());
-            string path = Path.Combine(directory, "truck.xml");
             create.SaveFile(path);
             create.ClearCommand.Execute();
             Assert.Empty(create.EcuList);

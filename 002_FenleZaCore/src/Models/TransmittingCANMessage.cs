@@ -15,10 +15,9 @@ namespace FenleZa.Core.Models
     public class TransmittingCANMessage : J1939Msg
     {
         /// <summary>
-        /// Matches any run of eight hex digits anywhere in the text, so longer strings that contain
-        /// one also pass.
+        /// Matches exactly eight hex digits and nothing else.
         /// </summary>
-        private Regex rgx = new Regex(@"([a-f]|\d|[A-F]){8}");
+        private Regex rgx = new Regex(@"^([a-f]|\d|[A-F]){8}$");
         public TransmittingCANMessage()
         {
             SendingPeriodic = false;

@@ -66,11 +66,12 @@ namespace FenleZa.Core.ViewModels
                 activeCAN = true;
                 ConsoleWriteLine("EEPROM Write Initiated.", "Blue");
                 // Address and data are parsed as hex with no prefix, e.g. "01A0" gives 416 and
-                // "FF" gives 255; text that does not parse throws after activeCAN is already true.
-                if (await Task.Run(() => Globals.SharedCANDeviceManager.SelectedDevice
+                // "FF" gives 255; text that does not parse is a failed write.
+                if (ushort.TryParse(EEPROMAddress, NumberStyles.HexNumber, null, out var address) &&
+                    byte.TryParse(WriteByte, NumberStyles.HexNumber, null, out var data) &&
+                    await Task.Run(() => Globals.SharedCANDeviceManager.SelectedDevice
                         .WriteSingleEEPROM(Globals.SharedCANAdapters.SelectedAdapter.Adapter,
-                            ushort.Parse(EEPROMAddress, NumberStyles.HexNumber),
-                            byte.Parse(WriteByte, NumberStyles.HexNumber))))
+                            address, data)))
                     ConsoleWriteLine("EEPROM Write Successful", "Blue");
                 else
                     ConsoleWriteLine("EEPROM Write Failure", "Red");
@@ -86,10 +87,13 @@ namespace FenleZa.Core.ViewModels
             {
                 activeCAN = true;
                 ConsoleWriteLine("EEPROM Read Initiated.", "Blue");
-                // The read runs off the UI thread, and a null result means the read failed.
-                var readbyteresult = await Task.Run(() => Globals.SharedCANDeviceManager.SelectedDevice
-                    .ReadSingleEEPROM(Globals.SharedCANAdapters.SelectedAdapter.Adapter,
-                        ushort.Parse(EEPROMAddress, NumberStyles.HexNumber)));
+                // The read runs off the UI thread, and a null result (also for an address that is
+                // not hex) means the read failed.
+                var readbyteresult = ushort.TryParse(EEPROMAddress, NumberStyles.HexNumber, null, out var address)
+                    ? await Task.Run(() => Globals.SharedCANDeviceManager.SelectedDevice
+                        .ReadSingleEEPROM(Globals.SharedCANAdapters.SelectedAdapter.Adapter,
+                            address))
+                    : null;
                 if (readbyteresult.HasValue)
                 {
                     // ReadByte is left unchanged after a failed read, so the old value stays on

@@ -137,51 +137,57 @@ namespace FenleZa.Core.ViewModels
 		{
 			if (LoadedECUs != null)
 			{
-				foreach (var ecu in LoadedECUs)
+				try
 				{
-					// Set on every pass but cleared once after the loop, so an exception leaves it
-					// true.
-					ReadingEEPROM = true;
-					var newLocations = new ObservableCollection<LocationBase>();
-
-					// newLoc carries over between locations, so a location that is not readable
-					// adds the last read result again instead of being skipped.
-					LocationBase newLoc = new ByteLocation();
-
-					var device = new CANDeviceModel
+					foreach (var ecu in LoadedECUs)
 					{
-						HwId = (ecu.hwid.Split(' ', StringSplitOptions.RemoveEmptyEntries))[1],
-						SrcAddress = byte.Parse(ecu.CAN_address, NumberStyles.HexNumber),
-						ModulePn = uint.Parse(ecu.hwid.Split(' ', StringSplitOptions.RemoveEmptyEntries)[0]),
-						SwPn = "",
-						SwRev = ""
-					};
+						// Set on every pass and cleared once after the loop, also after an exception.
+						ReadingEEPROM = true;
+						var newLocations = new ObservableCollection<LocationBase>();
 
+						LocationBase newLoc = new ByteLocation();
 
-					foreach (var loc in ecu.location)
-					{
-
-						if (loc.access == "ReadWrite" || loc.access == "ReadOnly")
-							newLoc = await ReadEEPROMLocation(device, loc);
-
-						switch (newLoc)
+						var device = new CANDeviceModel
 						{
-							case null:
-								ConsoleWriteLine($"Error when reading address {loc.startAddress} from device {device.ModulePn}.", "Red");
-								break;
-							default:
-								newLocations.Add(newLoc);
-								break;
+							HwId = (ecu.hwid.Split(' ', StringSplitOptions.RemoveEmptyEntries))[1],
+							SrcAddress = byte.Parse(ecu.CAN_address, NumberStyles.HexNumber),
+							ModulePn = uint.Parse(ecu.hwid.Split(' ', StringSplitOptions.RemoveEmptyEntries)[0]),
+							SwPn = "",
+							SwRev = ""
+						};
+
+
+						foreach (var loc in ecu.location)
+						{
+							// A location that is not readable is kept as it is.
+							if (loc.access == "ReadWrite" || loc.access == "ReadOnly")
+								newLoc = await ReadEEPROMLocation(device, loc);
+							else
+								newLoc = loc;
+
+							switch (newLoc)
+							{
+								case null:
+									ConsoleWriteLine($"Error when reading address {loc.startAddress} from device {device.ModulePn}.", "Red");
+									newLocations.Add(loc);
+									break;
+								default:
+									newLocations.Add(newLoc);
+									break;
+							}
 						}
+
+						// A failed read keeps its location with the value it had, so a later save keeps
+						// every location.
+						ecu.location = newLocations;
 					}
 
-					// Failed or skipped reads are dropped from the list, so a later save leaves
-					// those locations out.
-					ecu.location = newLocations;
+					ConsoleWriteLine("EEPROM Read Completed.", "Green");
 				}
-
-				ConsoleWriteLine("EEPROM Read Completed.", "Green");
-				ReadingEEPROM = false;
+				finally
+				{
+					ReadingEEPROM = false;
+				}
 				// Per-location values change without notifications of their own, so all properties
 				// are raised once at the end.
 				await this.RaiseAllPropertiesChanged();
@@ -271,34 +277,36 @@ namespace FenleZa.Core.ViewModels
 
         public async Task EEPROMWrite() {
             if (LoadedECUs != null) {
-                foreach (var ecu in LoadedECUs) {
-                    WritingEEPROM = true;
+                try {
+                    foreach (var ecu in LoadedECUs) {
+                        WritingEEPROM = true;
 
-                    var device = new CANDeviceModel {
-                        HwId = (ecu.hwid.Split(' ', StringSplitOptions.RemoveEmptyEntries))[1],
-                        SrcAddress = byte.Parse(ecu.CAN_address, NumberStyles.HexNumber),
-                        ModulePn = uint.Parse(ecu.hwid.Split(' ', StringSplitOptions.RemoveEmptyEntries)[0]),
-                        SwPn = "",
-                        SwRev = ""
-                    };
+                        var device = new CANDeviceModel {
+                            HwId = (ecu.hwid.Split(' ', StringSplitOptions.RemoveEmptyEntries))[1],
+                            SrcAddress = byte.Parse(ecu.CAN_address, NumberStyles.HexNumber),
+                            ModulePn = uint.Parse(ecu.hwid.Split(' ', StringSplitOptions.RemoveEmptyEntries)[0]),
+                            SwPn = "",
+                            SwRev = ""
+                        };
 
-                    var ok = true;
-                    foreach (var loc in ecu.location) {
-                        // ok is only reassigned on a write, so after one failure each following
-                        // location also logs an error until a write succeeds.
-                        if (loc.access == "ReadWrite" && loc.GetValue() != null) {
-                            ok = await WriteEEPROMLocation(device, loc);
+                        foreach (var loc in ecu.location) {
+                            // ok is set per location, so only a failed write logs an error.
+                            var ok = true;
+                            if (loc.access == "ReadWrite" && loc.GetValue() != null) {
+                                ok = await WriteEEPROMLocation(device, loc);
+                            }
+                            if (ok == false)
+                                ConsoleWriteLine(
+                                    $"Error when writing address {loc.startAddress} to device {device.ModulePn}.", "Red");
                         }
-                        if (ok == false)
-                            ConsoleWriteLine(
-                                $"Error when writing address {loc.startAddress} to device {device.ModulePn}.", "Red");
                     }
-                }
 
-                ConsoleWriteLine("EEPROM Write Completed.", "Green");
-                // Cleared only after all ECUs are done; the final refresh runs even when no layout
-                // is loaded.
-                WritingEEPROM = false;
+                    ConsoleWriteLine("EEPROM Write Completed.", "Green");
+                } finally {
+                    // Cleared only after all ECUs are done, also after an exception; the final refresh
+                    // runs even when no layout is loaded.
+                    WritingEEPROM = false;
+                }
             } 
             else ConsoleWriteLine("No File Loaded.", "Red");
 
@@ -368,9 +376,9 @@ namespace FenleZa.Core.ViewModels
             catch (Exception)
             {
                 ConsoleWriteLine("XML Read Failed", "Red");
+                newTruck = null;
             }
-            // Only a null truck counts as an error; after a thrown read the empty new truck is
-            // still loaded.
+            // A failed read leaves the truck null, so the loaded layout stays.
             if (newTruck == null) fileError = true;
 
             if (fileError == false)

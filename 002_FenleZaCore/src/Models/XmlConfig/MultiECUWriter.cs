@@ -11,13 +11,15 @@ namespace FenleZa.Core.Models.XmlConfig
         public ObservableCollection<EcuPath> EcuList { get; set; }
         public bool WriteFile(string xmlFilePath)
         {
-            // The whole list is built before the null-path check, so a null path still walks
-            // EcuList and throws if any entry has a null ecuRef.
+            // The whole list is built before the null-path check; an entry with no ecu loaded
+            // gives false and no file.
             truck MultiEcuList = new truck();
             MultiEcuList.ECUs = new ObservableCollection<multiEcu>();
 
             foreach(EcuPath ecu in EcuList)
             {
+                if (ecu.ecuRef == null)
+                    return false;
                 MultiEcuList.ECUs.Add(new multiEcu
                 {
                     CAN_address = ecu.sourceAddress,
