@@ -54,10 +54,11 @@ namespace FenleZa.Wpf.Controls
             {
                 if (value != null)
                 {
+                    // The typed text is parsed back to a byte; text that does not parse gives null.
                     if (IsHex)
-                        return ((byte)value).ToString("X");
-                    else // format to Byte
-                        return ((byte)value).ToString();
+                        return byte.Parse((string)value, System.Globalization.NumberStyles.HexNumber);
+                    else // parse as Byte
+                        return byte.Parse((string)value);
                 }
                 else
                     return null;

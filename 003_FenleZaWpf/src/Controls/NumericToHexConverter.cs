@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Windows;
 using System.Windows.Data;
 
 namespace FenleZa.Wpf.Controls
@@ -53,7 +54,8 @@ namespace FenleZa.Wpf.Controls
         {
             // Only nullable byte, ushort and uint targets are parsed; a non-nullable target gets
             // 0. HexNumber allows surrounding whitespace but no "0x" prefix. Null, malformed or
-            // out-of-range text, e.g. "1FF" for a byte, throws inside the try and comes back as 0.
+            // out-of-range text, e.g. "1FF" for a byte, throws inside the try and comes back as
+            // UnsetValue, a conversion error that leaves the source unchanged.
             string whAdress = (string)value;
             try
             {
@@ -69,7 +71,7 @@ namespace FenleZa.Wpf.Controls
             }
             catch
             {
-                return 0;
+                return DependencyProperty.UnsetValue;
             }
         }
     }

@@ -31,8 +31,8 @@ namespace FenleZa.Wpf.Views
         #region IMvxOverridePresentationAttribute
         public MvxBasePresentationAttribute PresentationAttribute(MvxViewModelRequest request)
         {
-            // The instance is only present for instance requests; otherwise it is null and the
-            // open step below would fail on ReadXML.
+            // The instance is only present for instance requests; otherwise it is null and no file
+            // is asked for.
             MultiXmlViewModel instance = (request as MvxViewModelInstanceRequest)?.ViewModelInstance as MultiXmlViewModel;
             
             // The file is chosen before the window is shown, so the window opens with the selected
@@ -44,7 +44,7 @@ namespace FenleZa.Wpf.Views
                 Title = "Open..."
             };
 
-            if (dialog.ShowDialog() == true)
+            if (instance != null && dialog.ShowDialog() == true)
             {
                 // This cast throws if the main window's content is not a ProgToolView with a
                 // ProgToolViewModel context, even though the result is not used.
