@@ -211,6 +211,7 @@ namespace ZalriLor.ViewModels
                 this.OnPropertyChanged("AvailableSourceAddresses");
                 this.OnPropertyChanged("AvailableBaudRates");
                 this.OnPropertyChanged("SourceAddressSelectedIndex");
+                this.OnPropertyChanged("BaudRateSelectedIndex");
                 this.OnPropertyChanged("ChosenHardware");
                 this.OnPropertyChanged("MaxLines");
             }
