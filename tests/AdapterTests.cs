@@ -86,33 +86,43 @@ namespace Tests
             }
         }
 
-        [Fact]
-        public void Kvaser_BaudChangeOnBus_MovesToTheNewRate()
+        [Theory]
+        [InlineData("Kvaser")]
+        [InlineData("PCAN")]
+        public void BaudChangeOnBus_MovesToTheNewRate_AndOffAndOnAgainReceives(string driver)
         {
-            var manager = new KvaserAdapterManager();
-            manager.EnumerateChannels();
-            var kvaser = manager.Devices[0];
+            ICANAdapter adapter = driver == "PCAN" ? First(new PCANAdapterManager()) : First(new KvaserAdapterManager());
             var slow = new BusNode(null, 250000);
             var fast = new BusNode(null, 500000);
             slow.BusOn();
             fast.BusOn();
             try
             {
-                var received = GoOnBus(kvaser, slow);
-                kvaser.BaudRate = J1939Helper.BaudRate.BAUD_500k;
-                kvaser.Send(Frame(7));
+                var received = GoOnBus(adapter, slow);
+                adapter.BaudRate = J1939Helper.BaudRate.BAUD_500k;
+                adapter.Send(Frame(7));
                 Assert.Equal(new byte[] { 7 }, fast.Read(1000).Data);
                 Assert.Null(slow.Read(200));
                 fast.Write(new CanFrame { Id = 0x18FECA06, Extended = true, Data = new byte[] { 6 } });
                 Assert.Equal(0x18FECA06u, received.Take(new System.Threading.CancellationTokenSource(1000).Token).CANID);
+
+                // Back on bus at once, while the stopped receiver is still ending.
+                adapter.OnBus = false;
+                GoOnBus(adapter, fast);
             }
             finally
             {
-                kvaser.OnBus = false;
-                kvaser.BaudRate = J1939Helper.BaudRate.BAUD_250k;
+                adapter.OnBus = false;
+                adapter.BaudRate = J1939Helper.BaudRate.BAUD_250k;
                 slow.BusOff();
                 fast.BusOff();
             }
+        }
+
+        private static T First<T>(CANAdapterManager<T> manager) where T : class
+        {
+            manager.EnumerateChannels();
+            return manager.Devices[0];
         }
 
         [Fact]

@@ -85,8 +85,9 @@ namespace SOLMEDEX.Adapters
                         if (devOpgened)
                         {
                             // The worker opens its own handle for reading, so when on bus two
-                            // handles are open on the same channel.
-                            Receiver.RunWorkerAsync();
+                            // handles are open on the same channel. A worker still stopping from
+                            // an OnBus = false starts again when it ends (ReceiverStopped).
+                            lock (Receiver) { if (!Receiver.IsBusy) { Receiver.RunWorkerAsync(); } }
                             return;
 
                         }
@@ -101,9 +102,13 @@ namespace SOLMEDEX.Adapters
                 else if (_onbus == true)
                 {
                     // CancelAsync only requests a stop. The loop sees it within one 50 ms read
-                    // timeout and then closes its own handle.
-                    Receiver.CancelAsync();
-                    Close(ref TXHandle);
+                    // timeout and then closes its own handle. Under the lock, a worker that has
+                    // ended sees both steps done or neither (ReceiverStopped).
+                    lock (Receiver)
+                    {
+                        Receiver.CancelAsync();
+                        Close(ref TXHandle);
+                    }
                     return;
                 }
                 else
@@ -126,6 +131,7 @@ namespace SOLMEDEX.Adapters
             BaudRate = J1939Helper.BaudRate.BAUD_250k;
             Receiver = new BackgroundWorker();
             Receiver.DoWork += ReceiverLoop;
+            Receiver.RunWorkerCompleted += ReceiverStopped;
             Receiver.WorkerSupportsCancellation = true;
             Logger = new J1939Logger();
         }
@@ -194,7 +200,8 @@ namespace SOLMEDEX.Adapters
         /// <summary>
         /// Goes bus off and then closes. canERR_HARDWARE counts as success, so an unplugged adapter
         /// still ends in the closed state. Any other failure returns early and leaves both Handle
-        /// and _onbus unchanged.
+        /// and _onbus unchanged. Closing the worker's own handle leaves _onbus as the transmit
+        /// handle has it.
         /// </summary>
         private void Close(ref int Handle)
         {
@@ -204,7 +211,7 @@ namespace SOLMEDEX.Adapters
             if ((stat = Canlib.canClose(Handle)) != Canlib.canStatus.canOK && stat != Canlib.canStatus.canERR_HARDWARE)
             { this.HandleErrorFound(Error.DEINITIALIZATION); return; }
             Handle = -1;
-            _onbus = false;
+            _onbus = TXHandle >= 0;
         }
         /// <summary>
         /// Called when message is received from the KVaser AIR-2-CAN Bridge.  Convert to LORRIRIA specific message object type 
@@ -276,7 +283,15 @@ namespace SOLMEDEX.Adapters
                 }
             }
             Close(ref localHandle);
+            e.Cancel = Receiver.CancellationPending;
+        }
 
+        /// <summary>
+        /// A worker that stopped on cancellation while the adapter went back on bus starts again.
+        /// </summary>
+        private void ReceiverStopped(object sender, RunWorkerCompletedEventArgs e)
+        {
+            lock (Receiver) { if (e.Cancelled && OnBus && !Receiver.IsBusy) { Receiver.RunWorkerAsync(); } }
         }
         #endregion
         #region STU_COMMUNICATION_CHANNEL_OTHERS_UTILITY

@@ -57,15 +57,15 @@ namespace SOLMEDEX.Adapters
             get { return _baudRate; }
             set
             {
-                // A changed rate is applied only while on bus, by uninitializing and then
-                // initializing the channel again.
+                // A changed rate is applied only while on bus, by going off bus (uninitializing the
+                // channel and stopping the receive worker) and on bus again at the new rate.
                 if (_baudRate != value)
                 {
                     if (OnBus == true)
                     {
-                        Close();
+                        OnBus = false;
                         _baudRate = value;
-                        Open();
+                        OnBus = true;
                         return;
                     }
                     else
@@ -95,10 +95,10 @@ namespace SOLMEDEX.Adapters
                     if (_onbus == false)
                     {
                         Open();
-                        // The IsBusy check keeps RunWorkerAsync from throwing when a stop is still
-                        // pending. The worker starts even if Open failed, but its loop exits at
-                        // once because OnBus is false.
-                        if (!Receiver.IsBusy) { Receiver.RunWorkerAsync(); } 
+                        // The worker starts only if Open succeeded. The IsBusy check keeps
+                        // RunWorkerAsync from throwing when a stop is still pending; that worker
+                        // starts again when it ends (ReceiverStopped).
+                        lock (Receiver) { if (OnBus && !Receiver.IsBusy) { Receiver.RunWorkerAsync(); } }
                         return;
                     }
                     else
@@ -106,10 +106,14 @@ namespace SOLMEDEX.Adapters
                 }
                 else if (_onbus == true)
                 {
-                    // The channel is uninitialized here and again when the loop ends. The second
-                    // call's result is not checked.
-                    Receiver.CancelAsync();
-                    Close();
+                    // The channel is uninitialized here. The loop, stopped by the cancellation,
+                    // leaves it alone. Under the lock, a worker that has ended sees both steps
+                    // done or neither (ReceiverStopped).
+                    lock (Receiver)
+                    {
+                        Receiver.CancelAsync();
+                        Close();
+                    }
                     return;
                 }
                 else
@@ -131,6 +135,7 @@ namespace SOLMEDEX.Adapters
             BaudRate = J1939Helper.BaudRate.BAUD_250k;
             Receiver = new BackgroundWorker();
             Receiver.DoWork += ReceiverLoop;
+            Receiver.RunWorkerCompleted += ReceiverStopped;
             Receiver.WorkerSupportsCancellation = true;
             Logger = new J1939Logger();
 
@@ -197,7 +202,17 @@ namespace SOLMEDEX.Adapters
                 }
                 else { continue; }
             }
-            Close();
+            // A stop request comes from a setter, which uninitializes the channel itself.
+            e.Cancel = Receiver.CancellationPending;
+            if (e.Cancel == false) { Close(); }
+        }
+
+        /// <summary>
+        /// A worker that stopped on cancellation while the channel was opened again starts again.
+        /// </summary>
+        private void ReceiverStopped(object sender, RunWorkerCompletedEventArgs e)
+        {
+            lock (Receiver) { if (e.Cancelled && OnBus && !Receiver.IsBusy) { Receiver.RunWorkerAsync(); } }
         }
 
         private void Open()
