@@ -10,7 +10,7 @@ namespace SOLMEDEX.Adapters
 {
     /// <summary>
     /// Drives the adapter through the SIECA132 driver. Going on bus opens the device and starts a
-    /// polling worker. Going off bus cancels the worker, which then closes the handle.
+    /// polling worker. Going off bus cancels the worker and closes the handle.
     /// </summary>
     public class CANFox : ICANAdapter
     {
@@ -34,13 +34,13 @@ namespace SOLMEDEX.Adapters
                     {
                         // The rate is only applied inside Open, so a live connection must be
                         // closed and reopened for a new rate to take effect.
-                        Close();
+                        OnBus = false;
 
                         //change baud
                         _baudRate = value;
 
                         //back on bus
-                        Handle = Open();
+                        OnBus = true;
                     }
                     else
                     {
@@ -68,10 +68,14 @@ namespace SOLMEDEX.Adapters
                         // false.
                         Handle = Open();
 
-                        //start receiver
-                        if (Handle >= 0)
+                        //start receiver, unless a stopped one is still ending: it starts again
+                        //when it ends (ReceiverStopped)
+                        lock (Receiver)
                         {
-                            Receiver.RunWorkerAsync();
+                            if (OnBus && !Receiver.IsBusy)
+                            {
+                                Receiver.RunWorkerAsync();
+                            }
                         }
 
                     }
@@ -80,10 +84,14 @@ namespace SOLMEDEX.Adapters
                 {
                     if (_onbus)
                     {
-                        // Close is not called here directly. The worker sees the cancellation,
-                        // leaves its loop and closes the handle itself.
-                        Receiver.CancelAsync();
-                        Close();
+                        // The handle is closed here. The worker sees the cancellation and leaves
+                        // its loop without closing it again. Under the lock, a worker that has
+                        // ended sees both steps done or neither (ReceiverStopped).
+                        lock (Receiver)
+                        {
+                            Receiver.CancelAsync();
+                            Close();
+                        }
                     }
 
 
@@ -107,6 +115,7 @@ namespace SOLMEDEX.Adapters
                 WorkerSupportsCancellation = true
             };
             Receiver.DoWork += ReceiverLoop;
+            Receiver.RunWorkerCompleted += ReceiverStopped;
 
             Logger = new J1939Logger();
         }
@@ -202,9 +211,26 @@ namespace SOLMEDEX.Adapters
                 }
             }
 
-            // Closing here ties closing to the worker ending, whichever condition stopped the
-            // loop.
-            Close();
+            // A stop request comes from the OnBus setter, which closes the handle itself.
+            e.Cancel = Receiver.CancellationPending;
+            if (!e.Cancel)
+            {
+                Close();
+            }
+        }
+
+        /// <summary>
+        /// A worker that stopped on cancellation while the device was opened again starts again.
+        /// </summary>
+        private void ReceiverStopped(object sender, RunWorkerCompletedEventArgs e)
+        {
+            lock (Receiver)
+            {
+                if (e.Cancelled && OnBus && !Receiver.IsBusy)
+                {
+                    Receiver.RunWorkerAsync();
+                }
+            }
         }
 
         /// <summary>
