@@ -163,6 +163,7 @@ namespace Tests
         {
             Ecu(0x17, 123456);
             string path = WriteS19("0999", out _);
+            var peer = new BusNode(null, 250000);
             try
             {
                 var progFile = new ProgFile();
@@ -177,10 +178,20 @@ namespace Tests
                 Assert.False(absent.Program(kvaser, progFile, false));
 
                 Assert.Equal(new[] { ProgramingError.Error.HWID_MISMATCH, ProgramingError.Error.NO_RESPONSE_TO_PROGRAM_REQUEST }, errors);
+
+                // A HW ID that is not hex throws, and the broadcast is started again all the same.
+                File.Delete(path);
+                progFile.LoadS19(path = WriteS19("03XD", out _));
+                peer.BusOn();
+                Assert.Throws<FormatException>(() => device.Program(kvaser, progFile, false));
+                CanFrame frame;
+                while ((frame = peer.Read(1000)) != null && !(frame.Id == 0x18DFFFF9 && frame.Data[0] == 0x55)) { }
+                Assert.NotNull(frame);
             }
             finally
             {
                 File.Delete(path);
+                peer.BusOff();
             }
         }
     }

@@ -329,150 +329,328 @@ namespace SOLMEDEX.Devices
             stopBroadcastTimer.Elapsed += RefreshStopBroadcast;
             stopBroadcastTimer.Start();
 
-            SREC srecParser = new SREC();
-            List<SRecordStructure> srecBlock = new List<SRecordStructure>();
-            byte[] srecData1K = new byte[1024];
+            try
+            {
+                SREC srecParser = new SREC();
+                List<SRecordStructure> srecBlock = new List<SRecordStructure>();
+                byte[] srecData1K = new byte[1024];
 
-            var srec = new SRecordStructure();
-            bool firstSend = true;
-            bool firstMPBlock = true;
-            bool extraRecord = false;
+                var srec = new SRecordStructure();
+                bool firstSend = true;
+                bool firstMPBlock = true;
+                bool extraRecord = false;
 
-            byte modStatus = 1;
+                byte modStatus = 1;
             
-            double k = 0;
-            int recordsRead = 0;
-            int transferProgress = 0;
-            byte[] packet = new byte[8];
-            ushort lastFragment;
-            int i;
-            bool twoBlocksInBuff = false;
-            int buffIdx = 0;
-            bool deviceFound = false;
-            bool success = false;
+                double k = 0;
+                int recordsRead = 0;
+                int transferProgress = 0;
+                byte[] packet = new byte[8];
+                ushort lastFragment;
+                int i;
+                bool twoBlocksInBuff = false;
+                int buffIdx = 0;
+                bool deviceFound = false;
+                bool success = false;
 
-            // The order is: stop broadcast, reprogramming request, a check for Proceed, then a
-            // security response built from the seed in that DM15 reply.
-            sendMsgNoResponse(adapter, ProgrammingHelper.StopBroadcast());
+                // The order is: stop broadcast, reprogramming request, a check for Proceed, then a
+                // security response built from the seed in that DM15 reply.
+                sendMsgNoResponse(adapter, ProgrammingHelper.StopBroadcast());
 
-            // Up to PROG_ATTEMPTS sends, each waiting 100 ms. The result is true when no reply
-            // arrived.
-            error = attemptSendMsgWithResponse(adapter, ProgrammingHelper.reprogrammingRequest(progFile.Path, SrcAddress, ushort.Parse(progFile.HwId, System.Globalization.NumberStyles.HexNumber)), PROG_ATTEMPTS, true);
+                // Up to PROG_ATTEMPTS sends, each waiting 100 ms. The result is true when no reply
+                // arrived.
+                error = attemptSendMsgWithResponse(adapter, ProgrammingHelper.reprogrammingRequest(progFile.Path, SrcAddress, ushort.Parse(progFile.HwId, System.Globalization.NumberStyles.HexNumber)), PROG_ATTEMPTS, true);
            
-            if (!error && lastDM15Response.ModuleStatus != DM15Response.StatusType.StatusType_Proceed) //This handles HWID mismatches
-            {
-                if (lastDM15Response.ErrorCode == DM15Response.ErrorCodeType.ErrorCode_InvalidID)
+                if (!error && lastDM15Response.ModuleStatus != DM15Response.StatusType.StatusType_Proceed) //This handles HWID mismatches
                 {
-                    HandleErrorFound(ProgramingError.Error.HWID_MISMATCH);
-                }
-                else
-                {
-                    HandleErrorFound(ProgramingError.Error.DEVICE_ERROR);
-                }
-
-                stopBroadcastTimer.Stop();
-                sendMsgNoResponse(adapter, ProgrammingHelper.StartBroadcast());
-                adapter.MessageRecieved -= dataRecieved;
-                return false;
-            }
-            error = attemptSendMsgWithResponse(adapter, ProgrammingHelper.securityResponse(SrcAddress, lastDM15Response.Seed), PROG_ATTEMPTS, true);
-            // deviceFound is set only when the security reply carries an error code. Later
-            // failures then report DEVICE_ERROR instead of DEVICE_LOST.
-            if (lastDM15Response.ErrorCode != DM15Response.ErrorCodeType.ErrorCode_NoError)
-            {
-                deviceFound = true;
-            }
-            if (error)
-            {
-                HandleErrorFound(ProgramingError.Error.NO_RESPONSE_TO_PROGRAM_REQUEST);
-                stopBroadcastTimer.Stop();
-                sendMsgNoResponse(adapter, ProgrammingHelper.StartBroadcast());
-                adapter.MessageRecieved -= dataRecieved;
-                return false;
-            }
-
-            using (StreamReader streamReader = new StreamReader(progFile.Path))
-            {
-                // This consumes the first record of the file, so it is never placed in a block.
-                srecParser.Read(streamReader);
-                while (!error && !extraRecord)
-                {
-
-                    // At end of file the loop still makes one more pass to send the block that is
-                    // already buffered, then exits.
-                    if (streamReader.EndOfStream)
-                        extraRecord = true;
-
-
-                    if (firstSend)//Dealing with S19 blocks bigger than 1024 bytes!
+                    if (lastDM15Response.ErrorCode == DM15Response.ErrorCodeType.ErrorCode_InvalidID)
                     {
-                        srecBlock.Clear();
-                        srecData1K = new byte[1024];
-                        k = 0;
-                        while (k < 1024 && (!streamReader.EndOfStream) && error == false) 
-                        {
-                            if (twoBlocksInBuff == false) 
-                            {
-                                srec = srecParser.Read(streamReader);
-
-                                recordsRead++;
-                                onProgressUpdated(this, new ProgramProgressEventArgs() { ProgrammingProgress = recordsRead, ProgramSize = progFile.HexRecords });
-
-                            }
-                            
-                            // A record can straddle the 1024-byte boundary. The bytes that fit go
-                            // into this block. twoBlocksInBuff and buffIdx then make the next fill
-                            // resume at buffIdx + 1 of the same record, without reading a new one.
-                            for (i = 0; i < srec.dataLen; i++)
-                            {
-                                if (twoBlocksInBuff == true)
-                                {
-                                    i = buffIdx + 1;
-                                    twoBlocksInBuff = false;
-                                }
-                                srecData1K[(int)k] = srec.data[i];
-                                k++;
-
-                                if (k == 1024 && ((srec.dataLen - 1) != i))
-                                {
-                                    twoBlocksInBuff = true;
-                                    buffIdx = i;
-                                    break; 
-                                }
-                            }
-                            srecBlock.Add(new SRecordStructure(srec));
-
-                            // With stopAtBreaks, a record whose data length is not 16, 32 or 64
-                            // ends the block early, even below 1024 bytes. The next block then
-                            // starts at a new record address.
-                            if (!S19_LENGTHS.Contains(srec.dataLen) & stopAtBreaks)
-                                break;
-                        }
-                        firstSend = false;
-                        // A file that fits in the first block makes this pass the final one.
-                        extraRecord = streamReader.EndOfStream;
+                        HandleErrorFound(ProgramingError.Error.HWID_MISMATCH);
+                    }
+                    else
+                    {
+                        HandleErrorFound(ProgramingError.Error.DEVICE_ERROR);
                     }
 
-                    // k counts the bytes buffered for the block about to be sent. Zero means
-                    // nothing is left, and the loop ends.
-                    lastFragment = (ushort)k;
+                    stopBroadcastTimer.Stop();
+                    sendMsgNoResponse(adapter, ProgrammingHelper.StartBroadcast());
+                    adapter.MessageRecieved -= dataRecieved;
+                    return false;
+                }
+                error = attemptSendMsgWithResponse(adapter, ProgrammingHelper.securityResponse(SrcAddress, lastDM15Response.Seed), PROG_ATTEMPTS, true);
+                // deviceFound is set only when the security reply carries an error code. Later
+                // failures then report DEVICE_ERROR instead of DEVICE_LOST.
+                if (lastDM15Response.ErrorCode != DM15Response.ErrorCodeType.ErrorCode_NoError)
+                {
+                    deviceFound = true;
+                }
+                if (error)
+                {
+                    HandleErrorFound(ProgramingError.Error.NO_RESPONSE_TO_PROGRAM_REQUEST);
+                    stopBroadcastTimer.Stop();
+                    sendMsgNoResponse(adapter, ProgrammingHelper.StartBroadcast());
+                    adapter.MessageRecieved -= dataRecieved;
+                    return false;
+                }
 
-                    if (lastFragment == 0)  
-                        break;
-                    // The setup request carries the block length and the address of the block's
-                    // first record. It is retried up to 3 times, 10 ms apart, until the unit
-                    // reports Proceed.
-                    for (int trycount = 0; trycount < 3; trycount++)
+                using (StreamReader streamReader = new StreamReader(progFile.Path))
+                {
+                    // This consumes the first record of the file, so it is never placed in a block.
+                    srecParser.Read(streamReader);
+                    while (!error && !extraRecord)
                     {
-                        error = sendMsgWithResponse(adapter, ProgrammingHelper.reprogrammingSetupRequest(lastFragment, SrcAddress, srecBlock[0].address), false);
-                
-                        if (lastDM15Response.ModuleStatus == DM15Response.StatusType.StatusType_Proceed)
+
+                        // At end of file the loop still makes one more pass to send the block that is
+                        // already buffered, then exits.
+                        if (streamReader.EndOfStream)
+                            extraRecord = true;
+
+
+                        if (firstSend)//Dealing with S19 blocks bigger than 1024 bytes!
                         {
-                            break;
+                            srecBlock.Clear();
+                            srecData1K = new byte[1024];
+                            k = 0;
+                            while (k < 1024 && (!streamReader.EndOfStream) && error == false) 
+                            {
+                                if (twoBlocksInBuff == false) 
+                                {
+                                    srec = srecParser.Read(streamReader);
+
+                                    recordsRead++;
+                                    onProgressUpdated(this, new ProgramProgressEventArgs() { ProgrammingProgress = recordsRead, ProgramSize = progFile.HexRecords });
+
+                                }
+                            
+                                // A record can straddle the 1024-byte boundary. The bytes that fit go
+                                // into this block. twoBlocksInBuff and buffIdx then make the next fill
+                                // resume at buffIdx + 1 of the same record, without reading a new one.
+                                for (i = 0; i < srec.dataLen; i++)
+                                {
+                                    if (twoBlocksInBuff == true)
+                                    {
+                                        i = buffIdx + 1;
+                                        twoBlocksInBuff = false;
+                                    }
+                                    srecData1K[(int)k] = srec.data[i];
+                                    k++;
+
+                                    if (k == 1024 && ((srec.dataLen - 1) != i))
+                                    {
+                                        twoBlocksInBuff = true;
+                                        buffIdx = i;
+                                        break; 
+                                    }
+                                }
+                                srecBlock.Add(new SRecordStructure(srec));
+
+                                // With stopAtBreaks, a record whose data length is not 16, 32 or 64
+                                // ends the block early, even below 1024 bytes. The next block then
+                                // starts at a new record address.
+                                if (!S19_LENGTHS.Contains(srec.dataLen) & stopAtBreaks)
+                                    break;
+                            }
+                            firstSend = false;
+                            // A file that fits in the first block makes this pass the final one.
+                            extraRecord = streamReader.EndOfStream;
                         }
-                        else if (trycount == 2)
+
+                        // k counts the bytes buffered for the block about to be sent. Zero means
+                        // nothing is left, and the loop ends.
+                        lastFragment = (ushort)k;
+
+                        if (lastFragment == 0)  
+                            break;
+                        // The setup request carries the block length and the address of the block's
+                        // first record. It is retried up to 3 times, 10 ms apart, until the unit
+                        // reports Proceed.
+                        for (int trycount = 0; trycount < 3; trycount++)
                         {
-                            if (lastDM15Response.ErrorCode != DM15Response.ErrorCodeType.ErrorCode_NoError)
+                            error = sendMsgWithResponse(adapter, ProgrammingHelper.reprogrammingSetupRequest(lastFragment, SrcAddress, srecBlock[0].address), false);
+                
+                            if (lastDM15Response.ModuleStatus == DM15Response.StatusType.StatusType_Proceed)
+                            {
+                                break;
+                            }
+                            else if (trycount == 2)
+                            {
+                                if (lastDM15Response.ErrorCode != DM15Response.ErrorCodeType.ErrorCode_NoError)
+                                    HandleErrorFound(ProgramingError.Error.DEVICE_ERROR);
+                                else
+                                    HandleErrorFound(ProgramingError.Error.DEVICE_LOST);
+
+                                stopBroadcastTimer.Stop();
+                                sendMsgNoResponse(adapter, ProgrammingHelper.StartBroadcast());
+                                adapter.MessageRecieved -= dataRecieved;
+                                return false;
+                            }
+                            Thread.Sleep(DELAY_AFTER_MESSAGE);
+                        }
+                    
+
+                        // The packet count is ceil((n + 1) / 7) because the first TP.DT packet carries
+                        // only 6 data bytes and the rest carry 7. For n = 1024 that is ceil(1025 / 7)
+                        // = 147 packets: 6 + 145 × 7 = 1021 bytes, then 3 bytes in the last packet.
+                        modStatus = (byte)Math.Ceiling((lastFragment + 1) / 7.0); // This is a standard for TP.DT 
+                        // This keeps a reference to the block about to be sent. srecData1K is then
+                        // given a new array, so reading the next block below cannot overwrite data
+                        // that is still being transmitted.
+                        byte[] dataBlock1K = srecData1K;
+                        // The next block is read ahead, before the current one is sent. The top of the
+                        // outer loop then takes its length from k. On the final pass (extraRecord)
+                        // nothing is read, so srecBlock still holds the records of the block just
+                        // sent.
+                        if (!extraRecord)
+                        {
+                            srecBlock.Clear();
+                            srecData1K = new byte[1024];
+                            k = 0;
+                            while (k < 1024 && (!streamReader.EndOfStream) && error == false)
+                            {
+                                if (twoBlocksInBuff == false)  
+                                {
+                                    srec = srecParser.Read(streamReader);
+
+                                    recordsRead++;
+                                    onProgressUpdated(this, new ProgramProgressEventArgs() { ProgrammingProgress = recordsRead, ProgramSize = progFile.HexRecords });
+
+                                }for (i = 0; i < srec.dataLen; i++)
+                                {
+                                    if (twoBlocksInBuff == true)
+                                    {
+                                        i = buffIdx + 1;
+                                        twoBlocksInBuff = false;
+                                        // The block starts at the rest of the straddling record.
+                                        srec = new SRecordStructure(srec) { address = srec.address + (uint)i };
+                                    }
+                                    srecData1K[(int)k] = srec.data[i];
+                                    k++;
+
+                                    if (k == 1024 && ((srec.dataLen - 1) != i))
+                                    {
+                                        twoBlocksInBuff = true;
+                                        buffIdx = i;
+                                        break; 
+                                    }
+                                }
+                                srecBlock.Add(new SRecordStructure(srec));
+
+                                if (!S19_LENGTHS.Contains(srec.dataLen) & stopAtBreaks)
+                                    break;
+                            }
+                        }
+                   
+
+                        // The size sent is lastFragment + 1, the same value the packet count is
+                        // derived from.
+                        error = sendMsgWithResponse(adapter, ProgrammingHelper.requestToSendMultiPacketBlock(SrcAddress, (ushort)(lastFragment + 1), modStatus));
+
+                        firstMPBlock = true;
+
+                        using (MemoryStream srecMemoryData1K = new MemoryStream(dataBlock1K))
+                        {
+                            modStatus = 1;
+                            transferProgress = 0;
+
+                            while (modStatus <= (byte)Math.Ceiling((lastFragment + 1) / 7.0) && error == false)
+                            {
+                           
+                                // A block of 6 bytes or fewer fits in one packet, so no clear-to-send
+                                // exchange is used.
+                                if ((byte)Math.Ceiling((lastFragment + 1) / 7.0) == 1)
+                                { 
+                                    long posRead = srecMemoryData1K.Position;
+                                    srecMemoryData1K.ReadAsync(packet, 0, (int)lastFragment - transferProgress);
+                                    long posAfterRead = srecMemoryData1K.Position;
+                                    tpcmDataPacket = ProgrammingHelper.firstMessageOfMultiPacketTransfer(SrcAddress, (packet), (posAfterRead - posRead));
+                                    transferProgress += lastFragment - transferProgress;
+                                    modStatus++;
+
+                                    adapter.Send(tpcmDataPacket);
+                                }
+                                else
+                                {
+                                    // From here the device drives the transfer. Each TP.CM response
+                                    // sets the next packet number and how many packets may be sent
+                                    // before waiting again.
+                                    modStatus = lastTPCMResponse.NextPacket;
+                                    for (int packetCount = 0; packetCount < lastTPCMResponse.PacketsPerExchange; packetCount++)
+                                    {
+                                        // The packet sizes are 6 bytes for the first, 7 for the middle
+                                        // ones and the remainder for the last. transferProgress counts
+                                        // bytes sent so the burst can stop exactly at lastFragment.
+                                        if (firstMPBlock == true) 
+                                        {
+                                        
+                                            long posRead = srecMemoryData1K.Position;
+                                            srecMemoryData1K.Read(packet, 0, 6);
+                                            long posAfterRead = srecMemoryData1K.Position;
+
+                                            tpcmDataPacket = ProgrammingHelper.firstMessageOfMultiPacketTransfer(SrcAddress, (packet), (posAfterRead - posRead));
+                                            transferProgress += 6;
+
+                                            firstMPBlock = false;
+                                        }
+                                        else if (modStatus == ((byte)Math.Ceiling((lastFragment + 1) / 7.0))) 
+                                        {
+                                            long posRead = srecMemoryData1K.Position;
+                                            srecMemoryData1K.ReadAsync(packet, 0, (int)lastFragment - transferProgress);
+                                            long posAfterRead = srecMemoryData1K.Position;
+
+                                            tpcmDataPacket = ProgrammingHelper.lastMessageOfMultiPacketTransfer(SrcAddress, modStatus, (packet), (posAfterRead - posRead));
+                                            transferProgress += lastFragment - transferProgress;
+                                        }
+                                        else
+                                        {
+                                            long posRead = srecMemoryData1K.Position;
+                                            srecMemoryData1K.Read(packet, 0, 7);
+                                            long posAfterRead = srecMemoryData1K.Position;
+
+                                            tpcmDataPacket = ProgrammingHelper.intermediateMessageOfMultiPacketTransfer(SrcAddress, modStatus, (packet), (posAfterRead - posRead));
+                                            transferProgress += 7;
+                                        }
+
+                                        modStatus++;
+
+                                        adapter.Send(tpcmDataPacket);
+
+
+                                        if (transferProgress == lastFragment)
+                                            break;
+                                    }
+                                }
+                           
+                           
+                                // This waits after every burst. It is true when no matching frame
+                                // arrived within 10 s.
+                                error = waitForResponse();
+
+                                if (error)
+                                {
+                                    if (deviceFound)
+                                        HandleErrorFound(ProgramingError.Error.DEVICE_ERROR);
+                                    else
+                                        HandleErrorFound(ProgramingError.Error.DEVICE_LOST);
+
+                                
+                                    stopBroadcastTimer.Stop();
+                                    sendMsgNoResponse(adapter, ProgrammingHelper.StartBroadcast());
+                                    adapter.MessageRecieved -= dataRecieved;
+                                    return false;
+                                }
+
+                            } 
+                        }
+                   
+                        // If the last reply did not already report the block valid and complete, wait
+                        // once more for the unit's verdict.
+                        if (lastDM15Response.ModuleStatus != DM15Response.StatusType.StatusType_Valid_Complete)
+                        {
+                            error = waitForResponse(); 
+                        }
+                        if (error)
+                        {
+                            if (deviceFound)
                                 HandleErrorFound(ProgramingError.Error.DEVICE_ERROR);
                             else
                                 HandleErrorFound(ProgramingError.Error.DEVICE_LOST);
@@ -482,210 +660,44 @@ namespace SOLMEDEX.Devices
                             adapter.MessageRecieved -= dataRecieved;
                             return false;
                         }
-                        Thread.Sleep(DELAY_AFTER_MESSAGE);
-                    }
                     
-
-                    // The packet count is ceil((n + 1) / 7) because the first TP.DT packet carries
-                    // only 6 data bytes and the rest carry 7. For n = 1024 that is ceil(1025 / 7)
-                    // = 147 packets: 6 + 145 × 7 = 1021 bytes, then 3 bytes in the last packet.
-                    modStatus = (byte)Math.Ceiling((lastFragment + 1) / 7.0); // This is a standard for TP.DT 
-                    // This keeps a reference to the block about to be sent. srecData1K is then
-                    // given a new array, so reading the next block below cannot overwrite data
-                    // that is still being transmitted.
-                    byte[] dataBlock1K = srecData1K;
-                    // The next block is read ahead, before the current one is sent. The top of the
-                    // outer loop then takes its length from k. On the final pass (extraRecord)
-                    // nothing is read, so srecBlock still holds the records of the block just
-                    // sent.
-                    if (!extraRecord)
-                    {
-                        srecBlock.Clear();
-                        srecData1K = new byte[1024];
-                        k = 0;
-                        while (k < 1024 && (!streamReader.EndOfStream) && error == false)
-                        {
-                            if (twoBlocksInBuff == false)  
-                            {
-                                srec = srecParser.Read(streamReader);
-
-                                recordsRead++;
-                                onProgressUpdated(this, new ProgramProgressEventArgs() { ProgrammingProgress = recordsRead, ProgramSize = progFile.HexRecords });
-
-                            }for (i = 0; i < srec.dataLen; i++)
-                            {
-                                if (twoBlocksInBuff == true)
-                                {
-                                    i = buffIdx + 1;
-                                    twoBlocksInBuff = false;
-                                    // The block starts at the rest of the straddling record.
-                                    srec = new SRecordStructure(srec) { address = srec.address + (uint)i };
-                                }
-                                srecData1K[(int)k] = srec.data[i];
-                                k++;
-
-                                if (k == 1024 && ((srec.dataLen - 1) != i))
-                                {
-                                    twoBlocksInBuff = true;
-                                    buffIdx = i;
-                                    break; 
-                                }
-                            }
-                            srecBlock.Add(new SRecordStructure(srec));
-
-                            if (!S19_LENGTHS.Contains(srec.dataLen) & stopAtBreaks)
-                                break;
-                        }
                     }
-                   
-
-                    // The size sent is lastFragment + 1, the same value the packet count is
-                    // derived from.
-                    error = sendMsgWithResponse(adapter, ProgrammingHelper.requestToSendMultiPacketBlock(SrcAddress, (ushort)(lastFragment + 1), modStatus));
-
-                    firstMPBlock = true;
-
-                    using (MemoryStream srecMemoryData1K = new MemoryStream(dataBlock1K))
-                    {
-                        modStatus = 1;
-                        transferProgress = 0;
-
-                        while (modStatus <= (byte)Math.Ceiling((lastFragment + 1) / 7.0) && error == false)
-                        {
-                           
-                            // A block of 6 bytes or fewer fits in one packet, so no clear-to-send
-                            // exchange is used.
-                            if ((byte)Math.Ceiling((lastFragment + 1) / 7.0) == 1)
-                            { 
-                                long posRead = srecMemoryData1K.Position;
-                                srecMemoryData1K.ReadAsync(packet, 0, (int)lastFragment - transferProgress);
-                                long posAfterRead = srecMemoryData1K.Position;
-                                tpcmDataPacket = ProgrammingHelper.firstMessageOfMultiPacketTransfer(SrcAddress, (packet), (posAfterRead - posRead));
-                                transferProgress += lastFragment - transferProgress;
-                                modStatus++;
-
-                                adapter.Send(tpcmDataPacket);
-                            }
-                            else
-                            {
-                                // From here the device drives the transfer. Each TP.CM response
-                                // sets the next packet number and how many packets may be sent
-                                // before waiting again.
-                                modStatus = lastTPCMResponse.NextPacket;
-                                for (int packetCount = 0; packetCount < lastTPCMResponse.PacketsPerExchange; packetCount++)
-                                {
-                                    // The packet sizes are 6 bytes for the first, 7 for the middle
-                                    // ones and the remainder for the last. transferProgress counts
-                                    // bytes sent so the burst can stop exactly at lastFragment.
-                                    if (firstMPBlock == true) 
-                                    {
-                                        
-                                        long posRead = srecMemoryData1K.Position;
-                                        srecMemoryData1K.Read(packet, 0, 6);
-                                        long posAfterRead = srecMemoryData1K.Position;
-
-                                        tpcmDataPacket = ProgrammingHelper.firstMessageOfMultiPacketTransfer(SrcAddress, (packet), (posAfterRead - posRead));
-                                        transferProgress += 6;
-
-                                        firstMPBlock = false;
-                                    }
-                                    else if (modStatus == ((byte)Math.Ceiling((lastFragment + 1) / 7.0))) 
-                                    {
-                                        long posRead = srecMemoryData1K.Position;
-                                        srecMemoryData1K.ReadAsync(packet, 0, (int)lastFragment - transferProgress);
-                                        long posAfterRead = srecMemoryData1K.Position;
-
-                                        tpcmDataPacket = ProgrammingHelper.lastMessageOfMultiPacketTransfer(SrcAddress, modStatus, (packet), (posAfterRead - posRead));
-                                        transferProgress += lastFragment - transferProgress;
-                                    }
-                                    else
-                                    {
-                                        long posRead = srecMemoryData1K.Position;
-                                        srecMemoryData1K.Read(packet, 0, 7);
-                                        long posAfterRead = srecMemoryData1K.Position;
-
-                                        tpcmDataPacket = ProgrammingHelper.intermediateMessageOfMultiPacketTransfer(SrcAddress, modStatus, (packet), (posAfterRead - posRead));
-                                        transferProgress += 7;
-                                    }
-
-                                    modStatus++;
-
-                                    adapter.Send(tpcmDataPacket);
-
-
-                                    if (transferProgress == lastFragment)
-                                        break;
-                                }
-                            }
-                           
-                           
-                            // This waits after every burst. It is true when no matching frame
-                            // arrived within 10 s.
-                            error = waitForResponse();
-
-                            if (error)
-                            {
-                                if (deviceFound)
-                                    HandleErrorFound(ProgramingError.Error.DEVICE_ERROR);
-                                else
-                                    HandleErrorFound(ProgramingError.Error.DEVICE_LOST);
-
-                                
-                                stopBroadcastTimer.Stop();
-                                sendMsgNoResponse(adapter, ProgrammingHelper.StartBroadcast());
-                                adapter.MessageRecieved -= dataRecieved;
-                                return false;
-                            }
-
-                        } 
-                    }
-                   
-                    // If the last reply did not already report the block valid and complete, wait
-                    // once more for the unit's verdict.
-                    if (lastDM15Response.ModuleStatus != DM15Response.StatusType.StatusType_Valid_Complete)
-                    {
-                        error = waitForResponse(); 
-                    }
-                    if (error)
-                    {
-                        if (deviceFound)
-                            HandleErrorFound(ProgramingError.Error.DEVICE_ERROR);
-                        else
-                            HandleErrorFound(ProgramingError.Error.DEVICE_LOST);
-
-                        stopBroadcastTimer.Stop();
-                        sendMsgNoResponse(adapter, ProgrammingHelper.StartBroadcast());
-                        adapter.MessageRecieved -= dataRecieved;
-                        return false;
-                    }
-                    
-                }
-                int lastBlock;
-                // This uses the second-to-last record of the last block sent, or the first one
-                // when the block holds fewer than two records.
-                if (srecBlock.Count < 2) 
-                    { lastBlock = 0; } else { lastBlock = srecBlock.Count - 2; }
+                    int lastBlock;
+                    // This uses the second-to-last record of the last block sent, or the first one
+                    // when the block holds fewer than two records.
+                    if (srecBlock.Count < 2) 
+                        { lastBlock = 0; } else { lastBlock = srecBlock.Count - 2; }
                 
-                error = sendMsgWithResponse(adapter, ProgrammingHelper.requestNewProgramErrorCheck(SrcAddress, srecBlock[lastBlock].address), false);
+                    error = sendMsgWithResponse(adapter, ProgrammingHelper.requestNewProgramErrorCheck(SrcAddress, srecBlock[lastBlock].address), false);
+                }
+
+
+                // success is true only if the error check and the evaluation both got a reply in time.
+                if (error == false) 
+                {
+                    error = sendMsgWithResponse(adapter, ProgrammingHelper.reprogrammingEvaluation(SrcAddress));
+                    if (error) { success = false; } else { success = true; }
+                }
+                else if (deviceFound)
+                    HandleErrorFound(ProgramingError.Error.DEVICE_ERROR);
+                else
+                    HandleErrorFound(ProgramingError.Error.DEVICE_LOST);
+
+                stopBroadcastTimer.Stop();
+                sendMsgNoResponse(adapter, ProgrammingHelper.StartBroadcast());
+                adapter.MessageRecieved -= dataRecieved;
+
+                return success;
             }
-
-
-            // success is true only if the error check and the evaluation both got a reply in time.
-            if (error == false) 
+            catch
             {
-                error = sendMsgWithResponse(adapter, ProgrammingHelper.reprogrammingEvaluation(SrcAddress));
-                if (error) { success = false; } else { success = true; }
+                // An exception, such as a HW ID that is not hex or a file that went missing, ends
+                // the session as the other exits do.
+                stopBroadcastTimer.Stop();
+                sendMsgNoResponse(adapter, ProgrammingHelper.StartBroadcast());
+                adapter.MessageRecieved -= dataRecieved;
+                throw;
             }
-            else if (deviceFound)
-                HandleErrorFound(ProgramingError.Error.DEVICE_ERROR);
-            else
-                HandleErrorFound(ProgramingError.Error.DEVICE_LOST);
-
-            stopBroadcastTimer.Stop();
-            sendMsgNoResponse(adapter, ProgrammingHelper.StartBroadcast());
-            adapter.MessageRecieved -= dataRecieved;
-
-            return success;
            
         }
         #endregion
