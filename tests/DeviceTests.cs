@@ -106,6 +106,12 @@ namespace Tests
             Assert.Equal(new[] { "SW123456", "SW654321" }, found.Select(d => d.SwPn));
             Assert.False(manager.DevicesChanged);
 
+            // An ECU that leaves the bus once its address claim is heard answers no info request.
+            var silent = Ecu(0x42, 424242);
+            kvaser.MessageRecieved += (s, e) => { if ((byte)e.Msg.CANID == 0x42) silent.Dispose(); };
+            await manager.SearchAsync(kvaser);
+            Assert.Equal(new byte[] { 0x17, 0x2A }, manager.CANDevices.Select(d => d.SrcAddress).OrderBy(a => a));
+
             await manager.UpdateDevicesAsync(kvaser);
             Assert.Equal(2, manager.CANDevices.Count);
 

@@ -241,9 +241,11 @@ namespace SOLMEDEX.Devices
 
                 // The token is passed to Task.Delay too, so cancelling here also ends the pending
                 // delay.
-                if (await Task.WhenAny(t, Task.Delay(TASK_TIMEOUT, token)) == t)
+                // The task also ends when its requests run out, so a device that answered none of
+                // them is left out.
+                if (await Task.WhenAny(t, Task.Delay(TASK_TIMEOUT, token)) == t && (newCanDevice.HwId ?? newCanDevice.SwRev ?? newCanDevice.SwPn) != null)
                 {
-                    //Task completing without timeout means this device is valid
+                    //Task completing without timeout, with an answer, means this device is valid
                     this.CANDevices.Add(newCanDevice);
                 }
                 else
