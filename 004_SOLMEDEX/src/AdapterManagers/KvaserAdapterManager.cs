@@ -127,6 +127,10 @@ namespace SOLMEDEX.AdapterManagers
                         this.Devices.Add(new Adapters.Kvaser() { ChannelNum = i, HWType = DevType, SerialNumber = SerNum });
                         OnDevicesChanged(this, new EventArgs());
                     }
+                    // A known adapter takes its channel's index now, which shifts when another
+                    // adapter is unplugged.
+                    else
+                    { tstDev.ChannelNum = i; }
                 }
 
             }
