@@ -30,7 +30,7 @@ namespace SOLMEDEX.AdapterManagers
         }
 
         /// <summary>
-        /// Only takes every device off the bus. Nothing is removed from Devices.
+        /// Only takes every device off the bus. AddNewDevices removes the device when it is gone.
         /// </summary>
         private void RemoveOldDevices()
         {
@@ -50,11 +50,11 @@ namespace SOLMEDEX.AdapterManagers
             // adapter does.
             try { Stat = openCANFox((byte)CANFoxDevice.CAN_FOX_DEVICE_ID, (byte)CANFoxID.CANFOX_MODE__EXTENDED, (byte)T_FILTER_MODE.filterMode_standard, 1000, 1000, "MarlinProConfigTool", "R2", "E2", ref Handle); }
             catch (DllNotFoundException) { Stat = CANFoxStatus.NTCAN_DRIVER_NOT_INSTALLED; }
-            // The adapter is opened and closed only to test that it is present. Every successful
-            // probe adds another CANFox, so repeated enumeration adds duplicates.
+            // The adapter is opened and closed only to test that it is present. A successful probe
+            // adds the one CANFox unless it is listed already; a failed one removes it.
             if (Stat == 0)
             {
-                Devices.Add(new CANFox());
+                if (Devices.Count == 0) { Devices.Add(new CANFox()); }
 
                 Stat = closeCANFox(Handle);
                 OnDevicesChanged(this, new EventArgs());
@@ -63,7 +63,7 @@ namespace SOLMEDEX.AdapterManagers
                 // announced.
                 if (Stat != 0) { HandleErrorFound(Error.INITIALIZATION); return; }
             }
-            else { HandleErrorFound(Error.INITIALIZATION); }
+            else { Devices.Clear(); HandleErrorFound(Error.INITIALIZATION); }
         }
       
     }
