@@ -13,10 +13,9 @@ public static class J1939Helper
     private const UInt32 EXT = 29;
 
     /// <summary>
-    /// The shift is 2 × 16 + 5 = 37. C# masks a 32-bit shift count to 5 bits, so this becomes 37
-    /// &amp; 31 = 5, giving 0x07FFFFFF and not the 11-bit value 0x7FF.
+    /// The shift is 2 × 16 - 11 = 21, leaving the 11-bit value 0x7FF.
     /// </summary>
-    public static UInt32 MASK_STD = UInt32.MaxValue >> (sizeof(ushort) * 8 * 2 + 5);
+    public static UInt32 MASK_STD = UInt32.MaxValue >> (sizeof(ushort) * 8 * 2 - (int)STD);
     public static UInt32 MASK_EXT = 0xFFFFFFFF;
 
     /// <summary>
