@@ -13,6 +13,8 @@ namespace SOLMEDEX.Extensions {
                     // Cancelling stops the pending delay so it does not linger after the task has
                     // finished.
                     timeoutCancellationTokenSource.Cancel();
+                    // Awaiting passes on the task's exception or cancellation.
+                    await task;
                     task.Dispose();
                 }
                 else {
