@@ -177,8 +177,6 @@ namespace SOLMEDEX.Devices
                             break;
                         }
 
-                        infoRequest = infoRequests[infoRequestsIndex];
-
                         if (count >= 5)
                         {
                             if (infoRequestsIndex == infoRequests.Length - 1)
@@ -226,6 +224,8 @@ namespace SOLMEDEX.Devices
                             count++;
                         }
 
+                        // Taken after the stage may have moved on, so the request is the new stage's.
+                        infoRequest = infoRequests[infoRequestsIndex];
                         foreach (byte batch in infoRequest)
                         {
                             searchMsg.Payload.Add(batch);
@@ -312,7 +312,6 @@ namespace SOLMEDEX.Devices
                             break;
                         }
 
-                        infoRequest = infoRequests[infoRequestsIndex];
                         if (newCanDevice.HwId != null && infoRequestsIndex == 0)
                         {
                             infoRequestsIndex++;
@@ -342,6 +341,7 @@ namespace SOLMEDEX.Devices
                             count++;
                         }
 
+                        infoRequest = infoRequests[infoRequestsIndex];
                         searchMsg.addPayload(infoRequest);
                         adapter.Send(searchMsg);
                         searchMsg.Payload.Clear();
