@@ -258,6 +258,7 @@ namespace SOLMEDEX.Devices
 
                 adapter.MessageRecieved -= collectData;
                 t.Dispose();
+                source.Dispose();
             }
             
         }
@@ -363,6 +364,7 @@ namespace SOLMEDEX.Devices
 
                 adapter.MessageRecieved -= collectData;
                 t.Dispose();
+                source.Dispose();
             }
         }
 
