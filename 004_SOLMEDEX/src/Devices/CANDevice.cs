@@ -468,7 +468,7 @@ namespace SOLMEDEX.Devices
                         {
                             error = sendMsgWithResponse(adapter, ProgrammingHelper.reprogrammingSetupRequest(lastFragment, SrcAddress, srecBlock[0].address), false);
                 
-                            if (lastDM15Response.ModuleStatus == DM15Response.StatusType.StatusType_Proceed)
+                            if (!error && lastDM15Response.ModuleStatus == DM15Response.StatusType.StatusType_Proceed)
                             {
                                 break;
                             }
