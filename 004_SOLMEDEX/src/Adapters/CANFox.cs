@@ -141,8 +141,7 @@ namespace SOLMEDEX.Adapters
             msgs[0].by_len = (byte)data.Length;
             msgs[0].int_id = (int)TXMsg.CANID;
 
-            // If the call throws, status keeps its NTCAN_SUCCESS start value, so no error event is
-            // raised.
+            // If the call throws, status becomes NTCAN_NOSUCCESS, so an error event is raised.
             try
             {
                 //transmit
@@ -151,7 +150,7 @@ namespace SOLMEDEX.Adapters
             }
             catch (Exception)
             {
-                //ignore
+                status = CANFoxStatus.NTCAN_NOSUCCESS;
             }
 
             //if status returns error send error
