@@ -168,7 +168,7 @@ namespace SOLMEDEX.Adapters
             {
                 MSGToSend.DATA[i] = TXMsg.Payload[i];
             }
-            Write(Handle, ref MSGToSend);
+            if (Write(Handle, ref MSGToSend) != TPCANStatus.PCAN_ERROR_OK) { this.HandleErrorFound(AdapterError.Error.SEND_FAILURE); }
         }
         #endregion
         #region STU_COMMUNIACTION_CHANNEL_OTHERS_ONLINE
