@@ -159,8 +159,8 @@ namespace SOLMEDEX.Adapters
         #region STU_COMMUNIACTION_CHANNEL_OTHERS_ONLINE
         /// <summary>
         /// Opens the channel, sets the bit rate, issues an ioctl and goes bus on, in that order. It
-        /// returns the handle, or -1 after raising INITIALIZATION at the first failing step.
-        /// Handles from earlier steps stay open when a later step fails.
+        /// returns the handle, or -1 after raising INITIALIZATION at the first failing step. A
+        /// handle opened before a failing step is closed again.
         /// </summary>
         private int Open()
         {
@@ -179,16 +179,19 @@ namespace SOLMEDEX.Adapters
             if (Canlib.canSetBusParams(Handle, GetKvaserBaudFromSTDBaud(BaudRate), 0, 0, 0, 0) != Canlib.canStatus.canOK)
             {
                 HandleErrorFound(Error.INITIALIZATION);
+                Canlib.canClose(Handle);
                 return -1;
             }
             if (Canlib.canIoCtl(Handle, 32, out tempOut) != Canlib.canStatus.canOK)
             {
                 HandleErrorFound(Error.INITIALIZATION);
+                Canlib.canClose(Handle);
                 return -1;
             }
             if (Canlib.canBusOn(Handle) != Canlib.canStatus.canOK)
             {
                 HandleErrorFound(Error.INITIALIZATION);
+                Canlib.canClose(Handle);
                 return -1;
             }
             // This is the only place _onbus becomes true, so the OnBus setter depends on Open
