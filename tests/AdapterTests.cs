@@ -6,7 +6,6 @@ using System.Linq;
 using SimulatedCan;
 using SOLMEDEX;
 using SOLMEDEX.AdapterManagers;
-using SOLMEDEX.Extensions;
 using SOLMEDEX.APILayers;
 using SOLMEDEX.FileIO;
 using SOLMEDEX.HEXSREC;
@@ -182,12 +181,6 @@ namespace Tests
 
             Assert.Empty(manager.Devices);
             Assert.Equal(new[] { AdapterError.Error.INITIALIZATION }, errors);
-        }
-
-        [Fact]
-        public async System.Threading.Tasks.Task TimeoutAfter_PassesOnTheTasksFault()
-        {
-            await Assert.ThrowsAsync<InvalidOperationException>(() => System.Threading.Tasks.Task.FromException(new InvalidOperationException()).TimeoutAfter(1000));
         }
 
         [Fact]

@@ -145,7 +145,7 @@ namespace FenleZa.Core.ViewModels
 						ReadingEEPROM = true;
 						var newLocations = new ObservableCollection<LocationBase>();
 
-						LocationBase newLoc = new ByteLocation();
+						LocationBase newLoc;
 
 						var device = new CANDeviceModel
 						{
