@@ -107,18 +107,18 @@ namespace FenleZa.Wpf.Views
         private void save_bn_Click(object sender, RoutedEventArgs e)
         {
             //Save XML
-            SaveFileDialog open_dialog = new SaveFileDialog();
-            open_dialog.RestoreDirectory = true;
-            open_dialog.Filter = "xml Files: | *.xml";
-            open_dialog.Title = "Save File As...";
+            SaveFileDialog save_dialog = new SaveFileDialog();
+            save_dialog.RestoreDirectory = true;
+            save_dialog.Filter = "xml Files: | *.xml";
+            save_dialog.Title = "Save File As...";
 
             SingleXmlViewModel model = (SingleXmlViewModel)DataContext;
 
-            bool? result = open_dialog.ShowDialog();
+            bool? result = save_dialog.ShowDialog();
 
             if (result == true)
             {
-                model.SaveXML(open_dialog.FileName);
+                model.SaveXML(save_dialog.FileName);
             }
         }
 
