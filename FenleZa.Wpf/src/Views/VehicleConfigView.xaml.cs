@@ -189,11 +189,11 @@ namespace FenleZa.Wpf.Views
             if (sender != null)
             {
                 int columIdx = 0;
-                var comboBox = (DataGrid)sender;                                   
-                if ( comboBox.CurrentColumn != null)
+                var dataGrid = (DataGrid)sender;                                   
+                if ( dataGrid.CurrentColumn != null)
                 {
                 // click on  column PATH HEX 
-                    columIdx = comboBox.CurrentColumn.DisplayIndex;
+                    columIdx = dataGrid.CurrentColumn.DisplayIndex;
                 }
 
                 // DisplayIndex is the on-screen position, so if the user reorders columns this
@@ -202,7 +202,7 @@ namespace FenleZa.Wpf.Views
                 {
                     // The row index is read before the dialog opens and is passed along with the
                     // chosen path.
-                    int index = comboBox.SelectedIndex;
+                    int index = dataGrid.SelectedIndex;
                     
                     Microsoft.Win32.OpenFileDialog openFileDialog = new Microsoft.Win32.OpenFileDialog
                     {
