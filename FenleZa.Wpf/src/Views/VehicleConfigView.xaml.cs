@@ -57,12 +57,12 @@ namespace FenleZa.Wpf.Views
         /// </summary>
         private void sp_console_ScrollChanged(object sender, ScrollChangedEventArgs e)
         {
-            var _sp = (ScrollViewer)sender;
+            var scrollViewer = (ScrollViewer)sender;
 
             // User scroll event : set or unset autoscroll mode
             if (e.ExtentHeightChange == 0)
             {   // Content unchanged : user scroll event
-                if (_sp.VerticalOffset == _sp.ScrollableHeight)
+                if (scrollViewer.VerticalOffset == scrollViewer.ScrollableHeight)
                 {   // Scroll bar is in bottom
                     // Set autoscroll mode
                     autoScroll = true;
@@ -78,7 +78,7 @@ namespace FenleZa.Wpf.Views
             if (autoScroll && e.ExtentHeightChange != 0)
             {   // Content changed and autoscroll mode set
                 // Autoscroll
-                _sp.ScrollToVerticalOffset(_sp.ExtentHeight);
+                scrollViewer.ScrollToVerticalOffset(scrollViewer.ExtentHeight);
             }
         }
 
