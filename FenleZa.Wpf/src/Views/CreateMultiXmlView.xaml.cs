@@ -107,9 +107,9 @@ namespace FenleZa.Wpf.Views
         private void up_bn_Click(object sender, RoutedEventArgs e)
         {
             CreateMultiXmlViewModel vm = (CreateMultiXmlViewModel)DataContext;
-            int newIndex = configs_dg.SelectedIndex;
+            int index = configs_dg.SelectedIndex;
 
-            switch(newIndex)
+            switch(index)
             {
                 // Row 0 is already at the top and cannot move up.
                 case 0:
@@ -117,7 +117,7 @@ namespace FenleZa.Wpf.Views
                 case int.MaxValue:
                     break;
                 default:
-                    vm.SelectedEcuUp(newIndex);
+                    vm.SelectedEcuUp(index);
                     break;
             }
         }
@@ -125,12 +125,12 @@ namespace FenleZa.Wpf.Views
         private void down_bn_Click(object sender, RoutedEventArgs e)
         {
             CreateMultiXmlViewModel vm = (CreateMultiXmlViewModel)DataContext;
-            int newIndex = configs_dg.SelectedIndex;
+            int index = configs_dg.SelectedIndex;
 
             // The last row cannot move down.
-            if (newIndex < configs_dg.Items.Count - 1)
+            if (index < configs_dg.Items.Count - 1)
             {
-                 vm.SelectedEcuDown(newIndex);
+                 vm.SelectedEcuDown(index);
             }
                
         }
