@@ -56,16 +56,16 @@ namespace FenleZa.Wpf.Controls
             // 0. HexNumber allows surrounding whitespace but no "0x" prefix. Null, malformed or
             // out-of-range text, e.g. "1FF" for a byte, throws inside the try and comes back as
             // UnsetValue, a conversion error that leaves the source unchanged.
-            string whAdress = (string)value;
+            string hexText = (string)value;
             try
             {
                 // Parse hex according to the target type
                 if (targetType == typeof(Byte?)) // byte
-                    return Byte.Parse(whAdress, NumberStyles.HexNumber);
+                    return Byte.Parse(hexText, NumberStyles.HexNumber);
                 else if (targetType == typeof(UInt16?))// ushort
-                    return UInt16.Parse(whAdress, NumberStyles.HexNumber);
+                    return UInt16.Parse(hexText, NumberStyles.HexNumber);
                 else if (targetType == typeof(UInt32?))// uint
-                    return UInt32.Parse(whAdress, NumberStyles.HexNumber);
+                    return UInt32.Parse(hexText, NumberStyles.HexNumber);
                 else // another value, decimal or int or non initialize
                     return 0;
             }
