@@ -722,9 +722,9 @@ namespace SOLMEDEX.Devices
             // wait. Returns true when no reply came within 10 s.
             txReceived.Reset();
             adapter.Send(msg);
-            bool msgTimeout = txReceived.WaitOne(10000);
+            bool msgReceived = txReceived.WaitOne(10000);
             if (delay) { Thread.Sleep(DELAY_AFTER_MESSAGE); }
-            return !msgTimeout;
+            return !msgReceived;
         }
 
         /// <summary>
@@ -736,17 +736,17 @@ namespace SOLMEDEX.Devices
         private bool attemptSendMsgWithResponse(ICANAdapter adapter, J1939Msg msg, int numAttempts, bool delay = false)
         {
             int attempts = 0;
-            bool msgTimeout = false;
+            bool msgReceived = false;
             // Stops at the first signalled wait. Returns true only if all numAttempts waits of 100
             // ms timed out.
-            while (attempts < numAttempts && msgTimeout == false)
+            while (attempts < numAttempts && msgReceived == false)
             {
                 adapter.Send(msg);
-                msgTimeout = txReceived.WaitOne(100);
+                msgReceived = txReceived.WaitOne(100);
                 attempts++;
             }
             if (delay) { Thread.Sleep(DELAY_AFTER_MESSAGE); }
-            return !msgTimeout;
+            return !msgReceived;
         }
 
         #region Error handling
