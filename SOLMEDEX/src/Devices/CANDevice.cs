@@ -706,9 +706,7 @@ namespace SOLMEDEX.Devices
         private bool waitForResponse()
         {
             // Returns true on timeout, meaning no signal within 10 s.
-            bool timeout = !txReceived.WaitOne(10000);
-            
-            return timeout;
+            return !txReceived.WaitOne(PROG_RETURN_TIMEOUT);
         }
 
         private static void sendMsgNoResponse(ICANAdapter adapter, J1939Msg msg)
@@ -722,7 +720,7 @@ namespace SOLMEDEX.Devices
             // wait. Returns true when no reply came within 10 s.
             txReceived.Reset();
             adapter.Send(msg);
-            bool msgReceived = txReceived.WaitOne(10000);
+            bool msgReceived = txReceived.WaitOne(PROG_RETURN_TIMEOUT);
             if (delay) { Thread.Sleep(DELAY_AFTER_MESSAGE); }
             return !msgReceived;
         }
@@ -742,7 +740,7 @@ namespace SOLMEDEX.Devices
             while (attempts < numAttempts && msgReceived == false)
             {
                 adapter.Send(msg);
-                msgReceived = txReceived.WaitOne(100);
+                msgReceived = txReceived.WaitOne(PROG_ATTEMPT_TIMEOUT);
                 attempts++;
             }
             if (delay) { Thread.Sleep(DELAY_AFTER_MESSAGE); }
