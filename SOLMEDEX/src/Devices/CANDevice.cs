@@ -333,7 +333,7 @@ namespace SOLMEDEX.Devices
             {
                 SREC srecParser = new SREC();
                 List<SRecordStructure> srecBlock = new List<SRecordStructure>();
-                byte[] srecData1K = new byte[1024];
+                byte[] srecData1K = new byte[MAX_BLOCK_SIZE];
 
                 var srec = new SRecordStructure();
                 bool firstSend = true;
@@ -409,9 +409,9 @@ namespace SOLMEDEX.Devices
                         if (firstSend)//Dealing with S19 blocks bigger than 1024 bytes!
                         {
                             srecBlock.Clear();
-                            srecData1K = new byte[1024];
+                            srecData1K = new byte[MAX_BLOCK_SIZE];
                             k = 0;
-                            while (k < 1024 && (!streamReader.EndOfStream) && error == false) 
+                            while (k < MAX_BLOCK_SIZE && (!streamReader.EndOfStream) && error == false) 
                             {
                                 if (twoBlocksInBuff == false) 
                                 {
@@ -435,7 +435,7 @@ namespace SOLMEDEX.Devices
                                     srecData1K[(int)k] = srec.data[i];
                                     k++;
 
-                                    if (k == 1024 && ((srec.dataLen - 1) != i))
+                                    if (k == MAX_BLOCK_SIZE && ((srec.dataLen - 1) != i))
                                     {
                                         twoBlocksInBuff = true;
                                         buffIdx = i;
@@ -503,9 +503,9 @@ namespace SOLMEDEX.Devices
                         if (!extraRecord)
                         {
                             srecBlock.Clear();
-                            srecData1K = new byte[1024];
+                            srecData1K = new byte[MAX_BLOCK_SIZE];
                             k = 0;
-                            while (k < 1024 && (!streamReader.EndOfStream) && error == false)
+                            while (k < MAX_BLOCK_SIZE && (!streamReader.EndOfStream) && error == false)
                             {
                                 if (twoBlocksInBuff == false)  
                                 {
@@ -526,7 +526,7 @@ namespace SOLMEDEX.Devices
                                     srecData1K[(int)k] = srec.data[i];
                                     k++;
 
-                                    if (k == 1024 && ((srec.dataLen - 1) != i))
+                                    if (k == MAX_BLOCK_SIZE && ((srec.dataLen - 1) != i))
                                     {
                                         twoBlocksInBuff = true;
                                         buffIdx = i;
