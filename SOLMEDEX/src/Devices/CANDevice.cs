@@ -232,7 +232,7 @@ namespace SOLMEDEX.Devices
         {
 
 
-            J1939Msg eepromWrite = new J1939Msg
+            J1939Msg eepromDumpRequest = new J1939Msg
             {
                 CANID = 0x18EA0000u | (uint)SrcAddress << 8 | 0xF9,
                 isExtendedMsg = true,
@@ -249,7 +249,7 @@ namespace SOLMEDEX.Devices
             Task t = new Task(() =>
             {
                 WaitHandle[] waitHandles = new WaitHandle[] { txReceived, token.WaitHandle };
-                adapter.Send(eepromWrite);
+                adapter.Send(eepromDumpRequest);
                 // Frames are collected until the device reports sequence number 147. Data is
                 // appended in the order it is received.
                 while (seq < 147)
