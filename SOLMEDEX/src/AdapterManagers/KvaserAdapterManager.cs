@@ -89,7 +89,7 @@ namespace SOLMEDEX.AdapterManagers
             Int32 channelCount = 0;
             object devType = null;
             object serNumObj = null;
-            List<int> serNums = new List<int>();
+            List<int> channels = new List<int>();
             Adapters.Kvaser tstDev = new Adapters.Kvaser();
             ObservableCollection<int> ConnectedSerNums = new ObservableCollection<int>();
 
@@ -101,9 +101,9 @@ namespace SOLMEDEX.AdapterManagers
                 if (Canlib.canGetChannelData(i, Canlib.canCHANNELDATA_CARD_TYPE, out devType) != Canlib.canStatus.canOK)
                     { HandleErrorFound(Error.DRIVER_ERROR); }
                 if (devType != null)
-                    { serNums.Add(i); }
+                    { channels.Add(i); }
             }
-            foreach(int i in serNums)
+            foreach(int i in channels)
             {
                 if (Canlib.canGetChannelData(i, Canlib.canCHANNELDATA_CARD_TYPE, out devType) != Canlib.canStatus.canOK)
                     { HandleErrorFound(Error.DRIVER_ERROR); }
