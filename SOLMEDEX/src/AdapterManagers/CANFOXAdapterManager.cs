@@ -41,9 +41,6 @@ namespace SOLMEDEX.AdapterManagers
 
         private void AddNewDevices()
         {
-            // The CANFox type is not shown here. This instance is never used.
-            CANFox dummy = new CANFox();
-
             UInt16 Handle = 0;
             CANFoxStatus Stat;
             // Without the driver DLL (a PC with no CANFox driver) the probe fails like a missing

@@ -90,7 +90,7 @@ namespace SOLMEDEX.AdapterManagers
             object devType = null;
             object serNumObj = null;
             List<int> channels = new List<int>();
-            Adapters.Kvaser tstDev = new Adapters.Kvaser();
+            Adapters.Kvaser tstDev;
             ObservableCollection<int> ConnectedSerNums = new ObservableCollection<int>();
 
             if (Canlib.canEnumHardwareEx(out channelCount) != Canlib.canStatus.canOK)

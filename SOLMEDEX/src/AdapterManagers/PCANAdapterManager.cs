@@ -70,8 +70,6 @@ namespace SOLMEDEX.AdapterManagers
 
         private void AddNewDevices()
         {
-            // This instance is never used.
-            PCAN test = new PCAN(0);
             UInt32 iBuffer;
             TPCANStatus stsResult;
             stsResult = PCANBasic.GetValue(0, TPCANParameter.PCAN_ATTACHED_CHANNELS_COUNT, out iBuffer, sizeof(UInt32));
