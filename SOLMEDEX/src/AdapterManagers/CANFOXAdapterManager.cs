@@ -45,7 +45,7 @@ namespace SOLMEDEX.AdapterManagers
             CANFoxStatus Stat;
             // Without the driver DLL (a PC with no CANFox driver) the probe fails like a missing
             // adapter does.
-            try { Stat = openCANFox((byte)CANFoxDevice.CAN_FOX_DEVICE_ID, (byte)CANFoxID.CANFOX_MODE__EXTENDED, (byte)T_FILTER_MODE.filterMode_standard, 1000, 1000, "MarlinProConfigTool", "R2", "E2", ref Handle); }
+            try { Stat = openCANFox((byte)CANFoxDevice.CAN_FOX_DEVICE_ID, (byte)CANFoxID.CANFOX_MODE__EXTENDED, (int)CANFoxEcho.ECHO_OFF, 1000, 1000, "MarlinProConfigTool", "R2", "E2", ref Handle); }
             catch (DllNotFoundException) { Stat = CANFoxStatus.NTCAN_DRIVER_NOT_INSTALLED; }
             // The adapter is opened and closed only to test that it is present. A successful probe
             // adds the one CANFox unless it is listed already; a failed one removes it.

@@ -244,7 +244,7 @@ namespace SOLMEDEX.Adapters
             try
             {
                 ushort handle = 0;
-                status = CANFoxAPI.openCANFox(105, 2, 1, 1000, 1000, "FenleZa.Core", "R2", "E2", ref handle);
+                status = CANFoxAPI.openCANFox((byte)CANFoxDevice.CAN_FOX_DEVICE_ID, (byte)CANFoxID.CANFOX_MODE__EXTENDED, (int)CANFoxEcho.ECHO_ON, 1000, 1000, "FenleZa.Core", "R2", "E2", ref handle);
 
                 if (status != CANFoxStatus.NTCAN_SUCCESS)
                 {
