@@ -77,7 +77,7 @@ public static class J1939Helper
                 }
                 else
                 {
-                    val += (UInt16)arr[i];
+                    val += arr[i];
                 }
             }
         return val;
@@ -102,7 +102,7 @@ public static class J1939Helper
                 }
                 else
                 {
-                    val += (uint)arr[i];
+                    val += arr[i];
                 }
             }
         return val;

@@ -53,10 +53,10 @@ namespace SOLMEDEX.AdapterManagers
         public void Initialize()
         {
             Canlib.canInitializeLibrary();
-            short ki = Canlib.canGetVersion();
+            short version = Canlib.canGetVersion();
             // The driver version comes packed in one short, with the major number in the high
             // byte. For example 0x0508 gives version 5.8.
-            DriverVersion = new Version(((ki & 0xFF00) >> 8), ki & 0xFF);
+            DriverVersion = new Version(((version & 0xFF00) >> 8), version & 0xFF);
 
             // A reported 0.0 is treated as the driver being absent.
             if (DriverVersion.Major == 0 && DriverVersion.Minor == 0)

@@ -135,7 +135,7 @@ namespace SOLMEDEX.Adapters
             var length = 1;
             var status = CANFoxStatus.NTCAN_SUCCESS;
             var msgs = new CANFoxMsg[1];
-            msgs[0].aby_data = TXMsg.Payload.ToArray();
+            msgs[0].aby_data = data;
             // The same extended-frame flag value is used for every transmit.
             msgs[0].by_extended = 2;
             msgs[0].by_len = (byte)data.Length;
@@ -258,19 +258,19 @@ namespace SOLMEDEX.Adapters
 
                     if (_baudRate == J1939Helper.BaudRate.BAUD_250k)
                     {
-                        CANFoxBaud = 3;
+                        CANFoxBaud = (int)CANFoxBaudrate._250K;
                     }
                     else if (_baudRate == J1939Helper.BaudRate.BAUD_500k)
                     {
-                        CANFoxBaud = 2;
+                        CANFoxBaud = (int)CANFoxBaudrate._500K;
                     }
                     else if (_baudRate == J1939Helper.BaudRate.BAUD_1M)
                     {
-                        CANFoxBaud = 1;
+                        CANFoxBaud = (int)CANFoxBaudrate._1M;
                     }
                     else if (_baudRate == J1939Helper.BaudRate.BAUD_125K)
                     {
-                        CANFoxBaud = 4;
+                        CANFoxBaud = (int)CANFoxBaudrate._125K;
                     }
 
                     status = CANFoxAPI.setBaudRateCANFox(handle, CANFoxBaud);

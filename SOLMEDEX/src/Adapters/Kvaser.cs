@@ -75,14 +75,14 @@ namespace SOLMEDEX.Adapters
             get { return _onbus; }
             set
             {
-                bool devOpgened;
+                bool devOpened;
                 if (value == true)
                 {
                     if (_onbus == false)
                     {
                         TXHandle = Open();
-                        devOpgened = (TXHandle >= 0) ? true : false;
-                        if (devOpgened)
+                        devOpened = TXHandle >= 0;
+                        if (devOpened)
                         {
                             // The worker opens its own handle for reading, so when on bus two
                             // handles are open on the same channel. A worker still stopping from
@@ -164,7 +164,7 @@ namespace SOLMEDEX.Adapters
         /// </summary>
         private int Open()
         {
-            int Handle = -1; ;
+            int Handle = -1;
             int flags, tempOut;
             // This flag also accepts virtual channels, so opening does not depend on a physical
             // adapter.
@@ -239,7 +239,7 @@ namespace SOLMEDEX.Adapters
         /// </summary>
         private void ReceiverLoop(object sender, DoWorkEventArgs e)
         {
-            J1939Msg MSGToSend;
+            J1939Msg receivedMsg;
             Canlib.canStatus stat;
             int localHandle = -1;
             int readId;
@@ -261,14 +261,14 @@ namespace SOLMEDEX.Adapters
                             // Error frames are dropped and not passed up as messages.
                             if ((flag & Canlib.canMSG_ERROR_FRAME) != Canlib.canMSG_ERROR_FRAME)
                             {
-                                MSGToSend = new J1939Msg();
+                                receivedMsg = new J1939Msg();
                                 // The extended flag is not copied from the received frame, so
                                 // received messages leave isExtendedMsg unset.
-                                MSGToSend.CANID = (uint)readId;
+                                receivedMsg.CANID = (uint)readId;
 
-                                for (int i = 0; i < dlc; i++) { MSGToSend.Payload.Add(msgData[i]); }
-                                MSGToSend.Timestamp = DateTime.Now;
-                                OnMessageRecieved(this, new RXEventArgs() { Msg = MSGToSend });
+                                for (int i = 0; i < dlc; i++) { receivedMsg.Payload.Add(msgData[i]); }
+                                receivedMsg.Timestamp = DateTime.Now;
+                                OnMessageRecieved(this, new RXEventArgs() { Msg = receivedMsg });
                             }
 
                             break;

@@ -155,10 +155,7 @@ namespace SOLMEDEX.Adapters
             // valid.
             MSGToSend.DATA = new byte[8];
 
-            uint id = 0;
-            id |= TXMsg.CANID;
-
-            MSGToSend.ID = id;
+            MSGToSend.ID = TXMsg.CANID;
             // A payload longer than eight bytes makes the copy loop below throw when it writes
             // past the array.
             MSGToSend.LEN = (byte)TXMsg.Payload.Count;
@@ -187,17 +184,17 @@ namespace SOLMEDEX.Adapters
                 stat = PCANBasic.Read(Handle, out msg, out timeStamp);
                 if (stat == TPCANStatus.PCAN_ERROR_OK)
                 {
-                    J1939Msg obd2Msg = new J1939Msg();
-                    obd2Msg.CANID = msg.ID;
+                    J1939Msg receivedMsg = new J1939Msg();
+                    receivedMsg.CANID = msg.ID;
                     // The copy is capped at eight bytes so a bad length can never read past DATA.
                     for (int i = 0; i < ((msg.LEN <= 8) ? msg.LEN : 8); i++)
                     {
-                        obd2Msg.Payload.Add(msg.DATA[i]);
+                        receivedMsg.Payload.Add(msg.DATA[i]);
                     }
-                    if (msg.MSGTYPE == TPCANMessageType.PCAN_MESSAGE_EXTENDED) { obd2Msg.isExtendedMsg = true; }
-                    else { obd2Msg.isStandardMsg = true; }
-                    obd2Msg.Timestamp = DateTime.Now;
-                    OnMessageRecieved(this, new RXEventArgs() { Msg = obd2Msg });
+                    if (msg.MSGTYPE == TPCANMessageType.PCAN_MESSAGE_EXTENDED) { receivedMsg.isExtendedMsg = true; }
+                    else { receivedMsg.isStandardMsg = true; }
+                    receivedMsg.Timestamp = DateTime.Now;
+                    OnMessageRecieved(this, new RXEventArgs() { Msg = receivedMsg });
 
                 }
                 else { continue; }

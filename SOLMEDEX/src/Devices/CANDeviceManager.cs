@@ -226,9 +226,9 @@ namespace SOLMEDEX.Devices
 
                         // Taken after the stage may have moved on, so the request is the new stage's.
                         infoRequest = infoRequests[infoRequestsIndex];
-                        foreach (byte batch in infoRequest)
+                        foreach (byte requestByte in infoRequest)
                         {
-                            searchMsg.Payload.Add(batch);
+                            searchMsg.Payload.Add(requestByte);
                         }
                         
                         adapter.Send(searchMsg);
