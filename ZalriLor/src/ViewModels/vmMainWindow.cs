@@ -645,15 +645,15 @@ namespace ZalriLor.ViewModels
             // The copy constructor duplicates the selected line. The copy is inserted at the
             // selected index, so it sits above the original, which moves down one. For example,
             // copying index 2 puts the copy at 2 and the original at 3.
-            LogicLine controllines = new LogicLine(Global.ActiveIOController.Logic[copyofthisone], Global.ActiveIOController.Configuration)
+            LogicLine line = new LogicLine(Global.ActiveIOController.Logic[copyofthisone], Global.ActiveIOController.Configuration)
             {UniqueIndex = uniqueid};
-            Global.ActiveIOController.Logic.Insert(copyofthisone, controllines);
+            Global.ActiveIOController.Logic.Insert(copyofthisone, line);
 
-            LogicSequence saveoutctl = new LogicSequence(uniqueid);
+            LogicSequence lseq = new LogicSequence(uniqueid);
 
-            Logic.Insert(copyofthisone, saveoutctl);
+            Logic.Insert(copyofthisone, lseq);
 
-            this.SelectedLogicSeq = Logic.IndexOf(saveoutctl);
+            this.SelectedLogicSeq = Logic.IndexOf(lseq);
 
             OnPropertyChanged("NumberOfTotalLogicLines");
             this.StatusText = "Copy Complete";
