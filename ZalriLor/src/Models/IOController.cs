@@ -101,7 +101,7 @@ namespace ZalriLor.Models
     public void LoadFromOutputXML()
     {
       LoadHWConfigFromXML(Convert.ToUInt32(OutputXML.hwid, 16));
-      Configuration.SWID = string.IsNullOrEmpty(OutputXML.swid) ? (uint?)null : Convert.ToUInt32(OutputXML.swid, 16);
+      Configuration.SWID = string.IsNullOrEmpty(OutputXML.swid) ? null : Convert.ToUInt32(OutputXML.swid, 16);
       Configuration.EEPROMStartAddress = OutputXML.location[0].startAddress;
       object[] values = OutputXML.location.Select(l => l.GetValue()).ToArray();
       SourceAddress = (byte)values[0];
