@@ -203,21 +203,21 @@ namespace FenleZa.Core.Models.XML
     {
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 
-        private T valueSetter;
+        private T _value;
         [XmlElement]
 
         public virtual T value
         {
             get
             {
-                return valueSetter;
+                return _value;
             }
             set
             {
                 // value.Equals throws when the incoming value is null, such as a null byte?.
-                if (!value.Equals(valueSetter))
+                if (!value.Equals(_value))
                 {
-                    valueSetter = value;
+                    _value = value;
                 }
                 // The notification fires on every set, even when the value is unchanged.
                 NotifyPropertyChanged();
