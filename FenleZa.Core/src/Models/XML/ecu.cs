@@ -135,7 +135,7 @@ namespace FenleZa.Core.Models.XML
             if (this.endAddress != other.endAddress)
                 return false;
             // The unboxing cast throws if other holds a different width, for example a ushort.
-            if ((int?)this.value != (int?)(byte?)other.GetValue())
+            if (this.value != (byte?)other.GetValue())
                 return false;
             if (this.access != other.access)
                 return false;
@@ -350,7 +350,7 @@ namespace FenleZa.Core.Models.XML
                 return false;
             if (this.endAddress != other.endAddress)
                 return false;
-            if ((int?)this.value != (int?)(UInt16?)other.GetValue())
+            if (this.value != (UInt16?)other.GetValue())
                 return false;
             if (this.access != other.access)
                 return false;
