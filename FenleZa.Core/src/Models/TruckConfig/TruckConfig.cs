@@ -78,11 +78,11 @@ namespace FenleZa.Core.Models.TruckConfig
             XmlSerializer ser = new XmlSerializer(typeof(TruckConfig));
             XmlSerializerNamespaces emptyNses = new XmlSerializerNamespaces();
             emptyNses.Add("", "");
-            using (StreamReader jsonStream = new StreamReader(XMLFile, Encoding.GetEncoding("UTF-8")))
+            using (StreamReader xmlStream = new StreamReader(XMLFile, Encoding.GetEncoding("UTF-8")))
             {
                 // A document whose root is not <truckConfig> throws here. The new TruckConfig
                 // created above is discarded in every case.
-                tc = (TruckConfig)ser.Deserialize(jsonStream);
+                tc = (TruckConfig)ser.Deserialize(xmlStream);
             }
 
             return tc;
@@ -98,9 +98,9 @@ namespace FenleZa.Core.Models.TruckConfig
             XmlSerializer ser = new XmlSerializer(typeof(TruckConfig));
             XmlSerializerNamespaces emptyNses = new XmlSerializerNamespaces();
             emptyNses.Add("", "");
-            using (StreamWriter jsonStream = new StreamWriter(xmlFilePath, false, Encoding.GetEncoding("UTF-8")))
+            using (StreamWriter xmlStream = new StreamWriter(xmlFilePath, false, Encoding.GetEncoding("UTF-8")))
             {
-                ser.Serialize(jsonStream, TruckConfigToWrite, emptyNses);
+                ser.Serialize(xmlStream, TruckConfigToWrite, emptyNses);
             }
 
             return true;

@@ -43,9 +43,9 @@ namespace FenleZa.Core.Models.XmlConfig
             // default xmlns attributes to the root element.
             emptyNses.Add("", "");
             // The false argument overwrites any existing file instead of appending to it.
-            using (StreamWriter jsonStream = new StreamWriter(xmlFilePath, false, Encoding.GetEncoding("UTF-8")))
+            using (StreamWriter xmlStream = new StreamWriter(xmlFilePath, false, Encoding.GetEncoding("UTF-8")))
             {
-                ser.Serialize(jsonStream, MultiEcuList, emptyNses);
+                ser.Serialize(xmlStream, MultiEcuList, emptyNses);
             }
 
             return true;
