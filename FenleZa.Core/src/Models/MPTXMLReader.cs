@@ -80,13 +80,7 @@ namespace FenleZa.Core.Models
         /// </summary>
         public static void ReadXML<T>(ref T ReadFile, string XMLFile)
         {
-            XmlSerializerNamespaces defaultNamespace = new XmlSerializerNamespaces();
-            defaultNamespace.Add(string.Empty, string.Empty);
-
             XmlSerializer serializer = new XmlSerializer(typeof(T));
-
-            var xmlns = new XmlSerializerNamespaces();
-            xmlns.Add("", "");
 
             using (StreamReader reader = new StreamReader(XMLFile, Encoding.GetEncoding("UTF-8")))
             {

@@ -23,9 +23,6 @@ namespace FenleZa.Core.Models
                 return false;
             }
 
-            XmlSerializerNamespaces defaultNamespace = new XmlSerializerNamespaces();
-            defaultNamespace.Add(string.Empty, string.Empty);
-
             XmlSerializer serializer = new XmlSerializer(typeof(T));
 
             var xmlns = new XmlSerializerNamespaces();
@@ -51,13 +48,7 @@ namespace FenleZa.Core.Models
             }
 
 
-            XmlSerializerNamespaces defaultNamespace = new XmlSerializerNamespaces();
-            defaultNamespace.Add(string.Empty, string.Empty);
-
             XmlSerializer serializer = new XmlSerializer(typeof(T));
-
-            var xmlns = new XmlSerializerNamespaces();
-            xmlns.Add("", "");
 
             string output2 = "";
             using (var stream = new StringWriter())

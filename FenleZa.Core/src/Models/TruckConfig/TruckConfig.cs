@@ -72,12 +72,7 @@ namespace FenleZa.Core.Models.TruckConfig
         {
             TruckConfig tc = new TruckConfig();
 
-            XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
-            ns.Add(string.Empty, string.Empty);
-
             XmlSerializer ser = new XmlSerializer(typeof(TruckConfig));
-            XmlSerializerNamespaces emptyNses = new XmlSerializerNamespaces();
-            emptyNses.Add("", "");
             using (StreamReader xmlStream = new StreamReader(XMLFile, Encoding.GetEncoding("UTF-8")))
             {
                 // A document whose root is not <truckConfig> throws here. The new TruckConfig
@@ -91,9 +86,6 @@ namespace FenleZa.Core.Models.TruckConfig
         {
             if (xmlFilePath == null)
                 return false;
-
-            XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
-            ns.Add(string.Empty, string.Empty);
 
             XmlSerializer ser = new XmlSerializer(typeof(TruckConfig));
             XmlSerializerNamespaces emptyNses = new XmlSerializerNamespaces();

@@ -34,9 +34,6 @@ namespace FenleZa.Core.Models.XmlConfig
             if (xmlFilePath == null)
                 return false;
 
-            XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
-            ns.Add(string.Empty, string.Empty);
-
             XmlSerializer ser = new XmlSerializer(typeof(truck));
             XmlSerializerNamespaces emptyNses = new XmlSerializerNamespaces();
             // An empty prefix bound to an empty namespace keeps the serializer from adding its
