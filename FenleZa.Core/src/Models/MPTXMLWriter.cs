@@ -50,16 +50,15 @@ namespace FenleZa.Core.Models
 
             XmlSerializer serializer = new XmlSerializer(typeof(T));
 
-            string output2 = "";
+            string xml = "";
             using (var stream = new StringWriter())
             {
                 // No xmlns is passed here, so unlike the plain file the output keeps the default
                 // namespace declarations.
                 serializer.Serialize(stream, FileToWrite);
-                output2 = stream.ToString();
+                xml = stream.ToString();
             }           
-            var finaloutput = crypto.Security.Encrypt(output2, Globals.DealerEncryptionKey.Key, Globals.DealerEncryptionKey.IV);
-            File.WriteAllText(xmlFilePath, finaloutput);
+            File.WriteAllText(xmlFilePath, crypto.Security.Encrypt(xml, Globals.DealerEncryptionKey.Key, Globals.DealerEncryptionKey.IV));
             return true;
         }
 
