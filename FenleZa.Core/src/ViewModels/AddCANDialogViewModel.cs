@@ -25,9 +25,9 @@ namespace FenleZa.Core.ViewModels
             ReturnID = startingCANMessage.CANID.ToString("X8");
             int i = 0;
             // The payload must be at most eight bytes, because DataBytes has exactly eight slots.
-            foreach (var x in startingCANMessage.Payload)
+            foreach (var dataByte in startingCANMessage.Payload)
             {
-                DataBytes[i] = x.ToString("X2");
+                DataBytes[i] = dataByte.ToString("X2");
                 i++;
             }
             SelectedLength = i;
@@ -164,18 +164,18 @@ namespace FenleZa.Core.ViewModels
         {
             try
             {
-                ObservableCollection<byte> x = new ObservableCollection <byte>();
+                ObservableCollection<byte> payload = new ObservableCollection <byte>();
 
                 // Only the first SelectedLength fields are parsed. Hidden fields are ignored.
                 for (int i = 0; i < SelectedLength; i++)
                 {
-                    x.Add(byte.Parse(DataBytes[i], (NumberStyles.HexNumber)));
+                    payload.Add(byte.Parse(DataBytes[i], NumberStyles.HexNumber));
                 }
                 var msg = (new TransmittingCANMessage
                 {
                     CanData = "",
                     CANID = uint.Parse(ReturnID, NumberStyles.HexNumber),
-                    Payload = x,
+                    Payload = payload,
                     isExtendedMsg = true,
                     Comment = Comment,
                     Count = savedCount,
@@ -186,8 +186,7 @@ namespace FenleZa.Core.ViewModels
                 {
                     msg.Period = Period;
                 }
-                var returnResult = (new CANDialogResult { TransmittingCANMessage = msg, isValid = true });
-                await _navigationService.Close(this, returnResult);
+                await _navigationService.Close(this, new CANDialogResult { TransmittingCANMessage = msg, isValid = true });
             }
             catch (Exception)
             {
