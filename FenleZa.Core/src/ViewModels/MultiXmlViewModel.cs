@@ -383,13 +383,13 @@ namespace FenleZa.Core.ViewModels
 
             if (fileError == false)
             {
-                foreach (var n in newTruck.ECUs)
+                foreach (var ecu in newTruck.ECUs)
                 {
-                    foreach (var s in n.location)
+                    foreach (var loc in ecu.location)
                     {
                         // Indexes are numbered from 1 in list order; IndexOf returns the first
                         // equal match, so duplicate entries share a number.
-                        s.index = n.location.IndexOf(s) + 1;
+                        loc.index = ecu.location.IndexOf(loc) + 1;
                     }
                 }
 

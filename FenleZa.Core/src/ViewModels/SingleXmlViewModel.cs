@@ -182,9 +182,9 @@ namespace FenleZa.Core.ViewModels
                 return;
             }
 
-            foreach (var s in newECU.location)
+            foreach (var loc in newECU.location)
             {
-                s.index = newECU.location.IndexOf(s) + 1;
+                loc.index = newECU.location.IndexOf(loc) + 1;
             }
             _encrypted = encrypted;
             FilePath = path;
