@@ -41,7 +41,7 @@ namespace FenleZa.Core.Models
         /// <summary>
         /// A null or zero period means a one-shot message.
         /// </summary>
-        public bool IsPeriodic => Period == null || Period == 0u ? false : true;
+        public bool IsPeriodic => Period != null && Period != 0u;
 
         public bool SendingPeriodic { get; set; }
         /// <summary>
